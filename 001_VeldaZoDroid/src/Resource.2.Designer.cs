@@ -1,0 +1,23 @@
+#pragma warning disable 1591
+
+namespace VeldaZo.Droid {
+	
+	
+	/// <summary>
+	///  All resource IDs.
+	/// </summary>
+	[System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
+	public partial class Resource {
+		
+		public partial class Style {
+			
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {
+			}
+		}
+	}
+}
+#pragma warning restore 1591

@@ -1,0 +1,17 @@
+namespace VeldaZo.Models
+{
+    public enum MenuItemType
+    {
+        Browse,
+        About
+    }
+    /// <summary>
+    /// Pairs a menu entry's type with its display title.
+    /// </summary>
+    public class HomeMenuItem
+    {
+        public MenuItemType Id { get; set; }
+
+        public string Title { get; set; }
+    }
+}
