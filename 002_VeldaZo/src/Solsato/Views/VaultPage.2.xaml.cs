@@ -15,7 +15,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Solsato.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class VaultPage : ContentPage
     {
         private async Task<bool> CheckRestoreCloudBackup(bool _startup)
@@ -190,7 +189,7 @@ namespace Solsato.Views
         }
         string GetSetting(string token, string value)
         {
-            return System.Text.RegularExpressions.Regex.Replace(token, ".*" + value + "<([^>]+)>.*", "$1");
+            return System.Text.RegularExpressions.Regex.Replace(token, ".*" + value + @"\{([^\}]+)\}.*", "$1");
         }
 
         private async void UnlockVault()

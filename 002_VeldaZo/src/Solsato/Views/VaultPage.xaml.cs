@@ -13,8 +13,6 @@ using Plugin.Media.Abstractions;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
-using static VeldaZo.Models.Enums;
-using Xamarin.CommunityToolkit.Effects;
 
 namespace Solsato.Views
 {

@@ -1,10 +1,5 @@
 namespace VeldaZo.Models
 {
-    public enum MenuItemType
-    {
-        Browse,
-        About
-    }
     /// <summary>
     /// Pairs a menu entry's type with its display title.
     /// </summary>

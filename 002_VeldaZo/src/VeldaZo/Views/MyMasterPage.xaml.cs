@@ -104,7 +104,7 @@ namespace VeldaZo.Views
 
             switch (id)
             {
-                case (int)MenuItemType.InfoPage:
+                case (int)MenuItemType.Info:
                     if (Main.MainUser.LoggedOn)
                     {
                         page = new NavigationPage(new InfoPage());
@@ -132,7 +132,7 @@ namespace VeldaZo.Views
                     }
                     break;
 
-                // Vault, Servers, Logout and About open without checking LoggedOn.
+                // Vault, Servers, Exit and About open without checking LoggedOn.
                 case (int)MenuItemType.Vault:
                     page = new NavigationPage(new VaultPage());
                     break;
@@ -141,7 +141,7 @@ namespace VeldaZo.Views
                     page = new NavigationPage(new ServersPage());
                     break;
 
-                case (int)MenuItemType.Logout:
+                case (int)MenuItemType.Exit:
                     page = new NavigationPage(new LoginPage("logout"));
                     break;
 
