@@ -25,7 +25,7 @@ namespace Android.Host
         public static string ClipboardText;
         public static bool Killed;
         public static Xamarin.Forms.Application Application;
-        /// <summary>Runs after each piece of UI work (the host sends pages' appearing here).</summary>
+        /// <summary>Runs before each piece of UI work (the host sends pages' appearing here).</summary>
         public static Action AfterWork;
 
         public static bool IsUiThread => Thread.CurrentThread == uiThread;
@@ -59,12 +59,12 @@ namespace Android.Host
             var idle = Stopwatch.StartNew();
             while (total.Elapsed < max && !Killed)
             {
+                AfterWork?.Invoke();
                 if (queue.TryTake(out var action, 10))
                 {
                     try
                     {
                         action();
-                        AfterWork?.Invoke();
                     }
                     catch (Exception ex)
                     {
