@@ -50,7 +50,7 @@ namespace Tests
         public string Do(string commands)
         {
             foreach (var line in commands.Split('\n').Select(l => l.Trim()).Where(l => l != ""))
-                Screen = (string)session.GetType().GetMethod("Run").Invoke(session, new object[] { line.Replace("URL", Url) });
+                Screen = (string)session.GetType().GetMethod("Run").Invoke(session, new object[] { line.Replace("{url}", Url) });
             return Screen;
         }
 
@@ -62,7 +62,7 @@ namespace Tests
             tap Add Server
             type txtName {name}
             type txtDescription Production
-            type txtServerURL URL
+            type txtServerURL {{url}}
             enter txtServerURL
             type txtUsername {user}
             type txtPassword {password}

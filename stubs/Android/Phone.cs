@@ -39,6 +39,8 @@ namespace Android.Host
         {
             uiThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new PhoneSynchronizationContext());
+            // Timers and replies run on pool threads; enough of them keeps their work from waiting.
+            ThreadPool.SetMinThreads(32, 32);
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             DiagnosticListener.AllListeners.Subscribe(new Observer<DiagnosticListener>(listener =>
             {
@@ -57,9 +59,17 @@ namespace Android.Host
         {
             var total = Stopwatch.StartNew();
             var idle = Stopwatch.StartNew();
+            var process = System.Diagnostics.Process.GetCurrentProcess();
+            var cpu = process.TotalProcessorTime;
+            var wall = total.Elapsed;
             while (total.Elapsed < max && !Killed)
             {
                 AfterWork?.Invoke();
+                // Work off the UI thread (a reply being read, code compiled) keeps the phone busy.
+                process.Refresh();
+                if ((process.TotalProcessorTime - cpu).TotalMilliseconds > (total.Elapsed - wall).TotalMilliseconds / 2) idle.Restart();
+                cpu = process.TotalProcessorTime;
+                wall = total.Elapsed;
                 if (queue.TryTake(out var action, 10))
                 {
                     try
