@@ -50,6 +50,7 @@ namespace Tests
         public string Do(string commands)
         {
             foreach (var line in commands.Split('\n').Select(l => l.Trim()).Where(l => l != ""))
+                if (Environment.GetEnvironmentVariable("PHONE_LOG") is string log) System.IO.File.AppendAllText(log, Screen = (string)session.GetType().GetMethod("Run").Invoke(session, new object[] { line.Replace("{url}", Url) })); else
                 Screen = (string)session.GetType().GetMethod("Run").Invoke(session, new object[] { line.Replace("{url}", Url) });
             return Screen;
         }

@@ -82,6 +82,8 @@ namespace Xamarin.Forms.Platform.Android
         protected void LoadApplication(Application application)
         {
             Phone.Application = application;
+            // The activity stays referenced, as on Android, so its weak subscriptions live on.
+            Phone.Activity = this;
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) => Phone.Dialogs.Add(args));
             MessagingCenter.Subscribe<Page, PromptArguments>(this, Page.PromptSignalName, (page, args) => Phone.Dialogs.Add(args));
             application.SendStart();

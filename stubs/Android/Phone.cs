@@ -25,6 +25,7 @@ namespace Android.Host
         public static string ClipboardText;
         public static bool Killed;
         public static Xamarin.Forms.Application Application;
+        public static object Activity;
         /// <summary>Runs before each piece of UI work (the host sends pages' appearing here).</summary>
         public static Action AfterWork;
 
