@@ -33,6 +33,9 @@ namespace CloudServer
             public bool Aborted;
         }
 
+        /// <summary>The values of each submitted ticket, as the server recorded them.</summary>
+        public List<Dictionary<string, string>> Submitted => runs.Values.Select(r => r.Values).ToList();
+
         public Server(int port, string dataFile = null)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -230,7 +233,7 @@ namespace CloudServer
                     return Submit(Find(p[0]), p);
                 case "GetTicketStatus":
                     if (!runs.TryGetValue(p[0], out var run)) return "ERROR:Unknown ticket run " + p[0];
-                    if (run.Aborted) return "ERROR:Ticket aborted";
+                    if (run.Aborted) return "ERROR:Aborted by the user";
                     run.Polls++;
                     if (run.Polls < 3) return "Step " + run.Polls + " of 3: working on " + string.Join(", ", run.Values.Values.Where(v => v != ""));
                     var files = new[] { (string)run.Ticket["file"] }.Concat(Directory.Exists(Path.Combine(uploads, p[0])) ? Directory.GetFiles(Path.Combine(uploads, p[0])).Select(Path.GetFileName) : new string[0]);
