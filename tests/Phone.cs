@@ -24,7 +24,7 @@ namespace Tests
         readonly object session;
         public string Screen { get; private set; }
 
-        public Phone(Phone before = null)
+        public Phone(Phone before = null, bool newStorage = false)
         {
             if (before == null)
             {
@@ -36,7 +36,7 @@ namespace Tests
             }
             else
             {
-                (Server, Url, Storage) = (before.Server, before.Url, before.Storage);
+                (Server, Url, Storage) = (before.Server, before.Url, newStorage ? before.Storage + "-new" : before.Storage);
             }
             Environment.SetEnvironmentVariable("SOLSATO_STORAGE", Storage);
             var host = new SessionContext().LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "AndroidHost.dll"));
