@@ -78,6 +78,13 @@ namespace AndroidHost
                     ((IEntryController)Find(rest, e => e is Entry)).SendCompleted();
                     return null;
                 case "pick":
+                    // A picker without a name is found by its item alone.
+                    var unnamed = Visible().FirstOrDefault(e => e is Picker p && p.Items.Contains(rest) || e is ListView l && Items(l).Contains(rest));
+                    if (unnamed != null && Match(unnamed, rest) == null && NameOf(unnamed) == null && unnamed.AutomationId == null)
+                    {
+                        Pick(unnamed, rest);
+                        return null;
+                    }
                     return WithValue(rest, e => e is Picker || e is ListView, Pick);
                 case "check":
                     var toggle = Find(rest, e => e is Switch || e is CheckBox);
