@@ -100,6 +100,19 @@ namespace Tests
             Assert.Contains("lblServer Label \"not connected\"", phone.Do("menu About"));
         }
 
+        [Fact]
+        public void TokenUnknownToTheServerIsInvalidAccess()
+        {
+            using var phone = new Phone();
+            phone.SignIn();
+            phone.Do("menu Daemons");
+            phone.Server.Dispose();
+            using var restarted = new CloudServer.Server(new System.Uri(phone.Url).Port);
+            restarted.Start();
+            Assert.Contains("[alert] Error: Invalid Access! [Ok]", phone.Do("wait 6"));
+            Assert.Contains("== Servers ==", phone.Do("answer Ok"));
+        }
+
         static void StopOnTheServer(string url, string service)
         {
             using var client = new HttpClient();

@@ -21,6 +21,13 @@ namespace Tests
         }
 
         [Fact]
+        public void UnreachableServerUrlShowsAnAlert()
+        {
+            using var phone = new Phone();
+            Assert.Contains("[alert] ERROR: Connection refused", phone.Do("tap Add Server\ntype txtServerURL http://127.0.0.1:1\nenter txtServerURL"));
+        }
+
+        [Fact]
         public void EditAndDeleteServer()
         {
             using var phone = new Phone();
