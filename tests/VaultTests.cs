@@ -113,7 +113,10 @@ namespace Tests
             using var fresh = new Phone(phone, newStorage: true);
             fresh.Do(Phone.AddServer() + "\nmenu Vault\ntap Restore");
             Assert.Contains("[alert] Restore Vault: Your vault has been restored! [Ok]", fresh.Do("answer Yes"));
-            Assert.Contains("pickPasswords Picker [] (Bank | Mail)", fresh.Do("answer Ok\ntype userPinUnlock 1234\ntap Unlock"));
+            Assert.Contains("[alert] Error:", fresh.Do("answer Ok\ntype userPinUnlock 1111\ntap Unlock"));
+            var unlocked = fresh.Do("answer Ok\ntype userPinUnlock 1234\ntap Unlock");
+            Assert.Contains("* toast: 2 Passwords Loaded", unlocked);
+            Assert.Contains("pickPasswords Picker [] (Bank | Mail)", unlocked);
         }
     }
 }

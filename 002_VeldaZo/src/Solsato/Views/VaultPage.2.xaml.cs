@@ -228,7 +228,7 @@ namespace Solsato.Views
                 catch (Exception err)
                 {
                     await DisplayAlert("Error", err.Message, "Ok");
-                    await SecureStorage.SetAsync("vaultkey", MyEncryption.HashSHA512(userPinUnlock.Text));
+                    await SecureStorage.SetAsync("vaultkey", "");
                     userPinUnlock.Text = "";
                 }
             }
