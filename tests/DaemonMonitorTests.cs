@@ -78,6 +78,10 @@ namespace Tests
             Assert.Contains("== WEB02 ==", member);
             Assert.Contains("  | Idle", member);
             Assert.Contains("== CLUSTER ==", phone.Do("back"));
+            phone.Do("back");
+            var polls = phone.Server.Asked["MonitorStatus"];
+            phone.Do("wait 16");
+            Assert.Equal(polls + 1, phone.Server.Asked["MonitorStatus"]);
         }
 
         [Fact]
@@ -86,6 +90,7 @@ namespace Tests
             using var phone = new Phone();
             phone.SignIn("user", "user1");
             Assert.Contains("[alert] No Info: There are no monitored items! /  [Ok]", phone.Do("menu Monitor"));
+            Assert.DoesNotContain("[alert]", phone.Do("answer Ok\nanswer Ok\nwait 16"));
         }
 
         [Fact]
@@ -111,6 +116,28 @@ namespace Tests
             restarted.Start();
             Assert.Contains("[alert] Error: Invalid Access! [Ok]", phone.Do("wait 6"));
             Assert.Contains("== Servers ==", phone.Do("answer Ok"));
+        }
+
+        [Fact]
+        public void MonitorPagesStopAtInvalidAccess()
+        {
+            using var phone = new Phone();
+            phone.SignIn();
+            phone.Server.Dispose();
+            var restarted = new CloudServer.Server(new System.Uri(phone.Url).Port);
+            restarted.Start();
+            Assert.Contains("[alert] Error: Invalid Access! [Ok]", phone.Do("menu Monitor"));
+            var servers = phone.Do("answer Ok");
+            Assert.Contains("== Servers ==", servers);
+            Assert.DoesNotContain("[alert]", servers);
+            phone.Do("tap Prod\nmenu Monitor");
+            restarted.Dispose();
+            using var again = new CloudServer.Server(new System.Uri(phone.Url).Port);
+            again.Start();
+            Assert.Contains("[alert] Error: Invalid Access! [Ok]", phone.Do("tap idCLUSTER"));
+            servers = phone.Do("answer Ok");
+            Assert.Contains("== Servers ==", servers);
+            Assert.DoesNotContain("Could not retrieve data", servers);
         }
 
         static void StopOnTheServer(string url, string service)

@@ -111,6 +111,7 @@ namespace Tests
             phone.SignIn();
             Assert.Contains("* process killed", phone.Do("menu Exit"));
             Assert.True(phone.Ended);
+            Assert.Equal(0, phone.Server.Sessions);
         }
     }
 }

@@ -77,6 +77,9 @@ namespace Tests
             Assert.Matches("link \"download\" -> http://127.0.0.1:\\d+/download/[0-9a-f]+/report.csv", result);
             Assert.Matches("\\* opened http://127.0.0.1:\\d+/download/[0-9a-f]+/report.csv", phone.Do("tap download"));
             Assert.Contains("id2 Picker [] (Sales | Stock)", phone.Do("back"));
+            var again = phone.Do("tap Start Job");
+            Assert.DoesNotContain("[alert]", again);
+            Assert.Contains("lblStatus Label \"Step 1 of 3", again);
         }
 
         [Fact]
@@ -85,6 +88,35 @@ namespace Tests
             using var phone = new Phone();
             phone.SignIn();
             Assert.Contains("Aborted", phone.Do("menu Tickets\npick pickTickets Run Report\ntap Start Ticket\ntap Start Job\ntap Abort"));
+        }
+
+        [Fact]
+        public void FileIsUploadedAgainWhenSubmittedAgain()
+        {
+            using var phone = new Phone();
+            phone.SignIn();
+            var file = Path.Combine(phone.Storage, "input.txt");
+            Directory.CreateDirectory(phone.Storage);
+            File.WriteAllText(file, "hello upload");
+            phone.Do("menu Tickets\npick pickTickets Run Report\ntap Start Ticket\ntap Select File\nfile " + file + "\ntap Start Job\ntap Abort");
+            Assert.Contains("uploadid3 Label \"File to upload: input.txt\"", phone.Do("answer Ok\nwait 1"));
+            Assert.Contains("| input.txt download", phone.Do("tap Start Job\nwait 3"));
+            Assert.Equal(2, phone.Server.Submitted.Select(v => v["inputfile"]).Distinct().Count());
+        }
+
+        [Fact]
+        public void FailedUploadIsNotSubmitted()
+        {
+            using var phone = new Phone();
+            phone.SignIn();
+            var file = Path.Combine(phone.Storage, "input.txt");
+            Directory.CreateDirectory(phone.Storage);
+            File.WriteAllText(file, "hello upload");
+            phone.Do("menu Tickets\npick pickTickets Run Report\ntap Start Ticket\ntap Select File\nfile " + file);
+            File.Delete(file);
+            Assert.Contains("[alert] Upload Error:", phone.Do("tap Start Job"));
+            Assert.DoesNotContain("[alert]", phone.Do("answer Ok"));
+            Assert.Empty(phone.Server.Submitted);
         }
 
         [Theory]

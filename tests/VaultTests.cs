@@ -26,6 +26,7 @@ namespace Tests
             phone.Do(Create + "\ntap imgAddPassword");
             Assert.DoesNotContain("imgSave", phone.Screen);
             Assert.Matches("txtPassword Entry \"[a-zA-Z1-9!@#$%]{10}\"", phone.Do("type txtName Mail\ntap imgCreatePassword"));
+            Assert.Matches("txtPassword Entry \"[a-zA-Z1-9!@#$%]{10}\"", phone.Do("tap imgCreatePassword"));
             Assert.Contains("[alert] Warning: This group already exists! [Ok]", phone.Do("tap imgAddGroup\nanswer Private"));
             Assert.Contains("pickGroup Picker [Work] (Private | Work)", phone.Do("answer Ok\ntap imgAddGroup\nanswer Work"));
             var vault = phone.Do("tap imgSave");
@@ -100,6 +101,18 @@ namespace Tests
             using var again = new Phone(phone);
             Assert.Contains("Are you sure you want to create a new vault?", again.Do("menu Vault\ntap New Vault"));
             Assert.Contains("userPin Entry \"\"", again.Do("answer Yes"));
+        }
+
+        [Fact]
+        public void RestoreWithoutABackupKeepsThePageUsable()
+        {
+            using var phone = new Phone();
+            phone.Do(Phone.AddServer() + "\nmenu Vault\ntap Restore");
+            Assert.Contains("ERROR:No vault stored for admin", phone.Do("answer Yes"));
+            var vault = phone.Do("answer Ok");
+            Assert.DoesNotContain("[alert]", vault);
+            Assert.Contains("userPin Entry", vault);
+            Assert.Contains("cmdRestoreVault Button \"Restore\"", vault);
         }
 
         [Fact]

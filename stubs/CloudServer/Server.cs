@@ -36,6 +36,12 @@ namespace CloudServer
         /// <summary>The values of each submitted ticket, as the server recorded them.</summary>
         public List<Dictionary<string, string>> Submitted => runs.Values.Select(r => r.Values).ToList();
 
+        /// <summary>The sessions that are signed in and not yet logged out.</summary>
+        public int Sessions => tokens.Count;
+
+        /// <summary>How many times each task has been asked for.</summary>
+        public readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> Asked = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
+
         public Server(int port, string dataFile = null)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -116,9 +122,10 @@ namespace CloudServer
             var name = (string)task["task"];
             var p = task["param1"]?.AsArray().Select(n => (string)n ?? "").ToArray() ?? new string[0];
             var token = (string)task["token"] ?? "";
+            Asked.AddOrUpdate(name, 1, (key, count) => count + 1);
             if (name.StartsWith("Vault"))
             {
-                if (token != "~IsSystemService~" && !tokens.ContainsKey(token)) return "ERROR:INVALID ACCESS";
+                if (!tokens.ContainsKey(token)) return "ERROR:INVALID ACCESS";
                 return Vault(name, p);
             }
             if (name == "GetServerList") return Join(Strings(data["dataServers"]));

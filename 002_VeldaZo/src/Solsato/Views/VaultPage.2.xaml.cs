@@ -48,30 +48,30 @@ namespace Solsato.Views
                             switch (backupversion)
                             {
                                 case "0":
-                                    _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
+                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
                                     _token = await myAPI.UserTask(_user_task);
                                     _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                     if (_token.StartsWith("ERROR"))
                                     {
                                         overlay.IsVisible = false;
                                         await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
-                                        break;
+                                        return false;
                                     }
                                     await SecureStorage.SetAsync("vaultpasswordlist", _token);
-                                    _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
+                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
                                     _token = await myAPI.UserTask(_user_task);
                                     _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                     if (_token.StartsWith("ERROR"))
                                     {
                                         overlay.IsVisible = false;
                                         await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
-                                        break;
+                                        return false;
                                     }
                                     await SecureStorage.SetAsync("vaultbackupversion", _token);
                                     await VisualElementExtension.DisplayToastAsync(this, new ToastOptions { MessageOptions = new MessageOptions { Message = "Passwords Successfully Synced From Cloud" }, BackgroundColor = Color.Green, CornerRadius = 10 });
                                     break;
                                 case "1":
-                                    _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
+                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
                                     _token = await myAPI.UserTask(_user_task);
                                     _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                     if (_token.StartsWith("ERROR"))
@@ -84,13 +84,13 @@ namespace Solsato.Views
                                     await VisualElementExtension.DisplayToastAsync(this, new ToastOptions { MessageOptions = new MessageOptions { Message = "Passwords Successfully Synced To Cloud" }, BackgroundColor = Color.Green, CornerRadius = 10 });
                                     break;
                                 default:
-                                    _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultCheckSync", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, backupversion } };
+                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultCheckSync", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, backupversion } };
                                     _token = await myAPI.UserTask(_user_task);
                                     _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                     switch (_token)
                                     {
                                         case "SYNCFROM":
-                                            _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
+                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
                                             _token = await myAPI.UserTask(_user_task);
                                             _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                             if (_token.StartsWith("ERROR"))
@@ -100,7 +100,7 @@ namespace Solsato.Views
                                                 break;
                                             }
                                             await SecureStorage.SetAsync("vaultpasswordlist", _token);
-                                            _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
+                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
                                             _token = await myAPI.UserTask(_user_task);
                                             _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                             if (_token.StartsWith("ERROR"))
@@ -113,7 +113,7 @@ namespace Solsato.Views
                                             await VisualElementExtension.DisplayToastAsync(this, new ToastOptions { MessageOptions = new MessageOptions { Message = "Passwords Successfully Synced From Cloud" }, BackgroundColor = Color.Green, CornerRadius = 10 });
                                             break;
                                         case "SYNCTO":
-                                            _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
+                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
                                             _token = await myAPI.UserTask(_user_task);
                                             _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                             if (_token.StartsWith("ERROR"))
@@ -129,7 +129,7 @@ namespace Solsato.Views
                                                 {
                                                     if (await DisplayAlert("Sync to Cloud", "Local-version is higher than cloud-version!\n\nDo you want to sync TO the cloud?", "Yes", "No"))
                                                     {
-                                                        _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
+                                                        _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
                                                         _token = await myAPI.UserTask(_user_task);
                                                         _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                                         if (_token.StartsWith("ERROR"))
@@ -148,7 +148,7 @@ namespace Solsato.Views
                                                 }
                                                 break;
                                             }
-                                            _user_task = new UserTask { Token = "~IsSystemService~", Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
+                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
                                             _token = await myAPI.UserTask(_user_task);
                                             _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
                                             if (_token.StartsWith("ERROR"))
@@ -168,6 +168,7 @@ namespace Solsato.Views
                         {
                             overlay.IsVisible = false;
                             await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + re, "Ok");
+                            return false;
                         }
                     }
                 }
@@ -291,6 +292,7 @@ namespace Solsato.Views
                     VaultPasswordList.Remove(VaultPasswordList.Find(x => x.Group == pickGroups.SelectedItem.ToString()));
                 }
                 SavePasswords();
+                groups.Remove(pickGroups.SelectedItem.ToString());
                 pickGroups.Items.Remove(pickGroups.SelectedItem.ToString());
 
 
@@ -375,7 +377,6 @@ namespace Solsato.Views
                     {
                         VaultPasswordList.Remove(existingpassword);
                         VaultPasswordList.Add(Main.EditVaultPassword);
-                        SavePasswords();
                         LoadPassword();
                     }
                 }

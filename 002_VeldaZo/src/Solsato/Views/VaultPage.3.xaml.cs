@@ -52,14 +52,13 @@ namespace Solsato.Views
                 {
                     var pwlist = await SecureStorage.GetAsync("vaultpasswordlist");
                     var key = await SecureStorage.GetAsync("vaultkey");
-                    // Any failure to read, decrypt or deserialize the stored list is swallowed
-                    // here and yields an empty vault, so the outer catch does not run for a bad
-                    // key or a missing list.
+                    // A failure to read, decrypt or deserialize the stored list goes on to the
+                    // outer catch, which handles it as an incorrect pin.
                     VaultPasswordList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<VaultPassword>>(MyEncryption.Decrypt(pwlist, key));
                 }
                 catch (Exception)
                 {
-                    VaultPasswordList = new List<VaultPassword>();
+                    throw;
                 }
                 // Deserializing a JSON "null" returns null without throwing, so this keeps the
                 // list non-null for the group and password loops that follow.
@@ -321,9 +320,12 @@ namespace Solsato.Views
                         stackCreateRestoreOptions.IsVisible = true;
                         stackNewVault.IsVisible = false;
                     }
-                    // The overlay is hidden here as well, so it does not stay up when the check
-                    // returns false.
+                    // The overlay is hidden and the sections shown again here as well, so the page
+                    // stays usable when the check returns false.
                     overlay.IsVisible = false;
+                    stackUnlockVault.IsVisible = !stackNewVault.IsVisible;
+                    stackBackupToCloud.IsVisible = switchBackupToCloud.IsToggled;
+                    stackCreateRestoreOptions.IsVisible = true;
                 }
             }
             catch (Exception ex)

@@ -210,14 +210,17 @@ namespace Solsato.Views
                     stackBackupToCloud.IsVisible = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                await DisplayAlert("Startup", ex.Message, "Ok");
+                stackUnlockVault.IsVisible = true;
+                unlockBusy.IsVisible = false;
+                cmdUnlock.IsVisible = true;
             }
             finally
             {
-                // The unlock entry is enabled even when any step above throws, since the empty
-                // catch swallows every error.
+                // The unlock entry is enabled even when any step above throws; the catch shows
+                // the error and the unlock view.
                 userPinUnlock.IsEnabled = true;
             }
         }

@@ -168,9 +168,8 @@ namespace Solsato.Views
                 // two digits, then two symbols in that order.
                 Shuffle(retorno, aleatorio);
 
-                // Appends to whatever is already in the field rather than replacing it, so tapping
-                // twice yields a 20-character value.
-                this.txtPassword.Text += string.Join("", retorno);
+                // Replaces whatever is already in the field, so each tap gives a fresh password.
+                this.txtPassword.Text = string.Join("", retorno);
             }
             catch (Exception)
             {

@@ -72,6 +72,7 @@ namespace VeldaZo.Views
                     {
                         await DisplayAlert("Error", "Invalid Access!", "Ok");
                         Application.Current.MainPage = new ServersPage();
+                        return;
                     }
 
                     // The status is refreshed before the result is judged, so the buttons reflect
@@ -80,8 +81,8 @@ namespace VeldaZo.Views
                     // The overlay is hidden while the user decides on forced termination. It is
                     // shown again only if they choose to terminate.
                     overlay.IsVisible = false;
-                    // TIMEOUT must match exactly. Any other reply, including one starting with
-                    // ERROR, falls to the green toast in the else branch.
+                    // TIMEOUT must match exactly. Any other reply falls to the toast in the else
+                    // branch, red for one starting with ERROR and green otherwise.
                     if (result.Equals("TIMEOUT"))
                     {
                         if (await DisplayAlert("Error", "Timeout stopping service.\n\nTerminate service?", "Yes", "Cancel"))
@@ -136,7 +137,7 @@ namespace VeldaZo.Views
                             {
                                 Message = result
                             },
-                            BackgroundColor = Color.Green,
+                            BackgroundColor = result.StartsWith("ERROR") ? Color.Red : Color.Green,
                             CornerRadius = 10
                         });
                     }
@@ -239,6 +240,7 @@ namespace VeldaZo.Views
                 {
                     await DisplayAlert("Error", "Invalid Access!", "Ok");
                     Application.Current.MainPage = new ServersPage();
+                    return;
                 }
                 lblStatus.Text = result;
 
@@ -301,12 +303,13 @@ namespace VeldaZo.Views
                     Param1 = new string[] { daemonid, "All" }
                 };
                 string result = await myAPI.UserTask(task);
+                result = Encoding.ASCII.GetString(Convert.FromBase64String(result.Substring(1, result.Length - 2)));
                 if (result == "ERROR:INVALID ACCESS")
                 {
                     await DisplayAlert("Error", "Invalid Access!", "Ok");
                     Application.Current.MainPage = new ServersPage();
+                    return "";
                 }
-                result = Encoding.ASCII.GetString(Convert.FromBase64String(result.Substring(1, result.Length - 2)));
                 // The log is wrapped twice. The outer Base64 decodes to ASCII Base64 text, whose
                 // bytes are then read as code page 1250.
                 result = Encoding.GetEncoding(1250).GetString(Convert.FromBase64String(result));
@@ -349,6 +352,7 @@ namespace VeldaZo.Views
                     {
                         await DisplayAlert("Error", "Invalid Access!", "Ok");
                         Application.Current.MainPage = new ServersPage();
+                        return;
                     }
 
                     await UpdateStatus();

@@ -26,6 +26,9 @@ namespace VeldaZo.Views
 
         private bool isBusy = false;
         bool restart = true;
+        // True while a polling timer is alive: a page that comes back before its next tick keeps
+        // that timer instead of starting another one.
+        bool polling;
         public DaemonsPage()
         {
             this.InitializeComponent();
@@ -58,14 +61,15 @@ namespace VeldaZo.Views
 
             // The timer keeps firing every 5 seconds while restart is true. Returning false ends
             // this timer.
-            Device.StartTimer(TimeSpan.FromSeconds(5), () =>
+            if (!polling) Device.StartTimer(TimeSpan.FromSeconds(5), () =>
             {
                 if (restart)
                 {
                     Refresh(false);
                 }
-                return restart;
+                return polling = restart;
             });
+            polling = true;
 
         }
         /// <summary>
@@ -81,29 +85,31 @@ namespace VeldaZo.Views
             restart = true;
             // Coming back to the page turns polling on again and refreshes at once without the
             // busy indicator.
-            Device.StartTimer(TimeSpan.FromSeconds(5), () =>
+            if (!polling) Device.StartTimer(TimeSpan.FromSeconds(5), () =>
             {
                 if (restart)
                 {
                     Refresh(false);
                 }
-                return restart;
+                return polling = restart;
             });
+            polling = true;
             Refresh(false);
         }
         async void DetailPage_Disappearing(object sender, EventArgs e)
         {
-            // A timer is started again here because the flag may have ended the earlier ones while
-            // the detail page was open.
+            // A timer is started again here when the flag has ended the earlier one while the
+            // detail page was open.
             restart = true;
-            Device.StartTimer(TimeSpan.FromSeconds(5), () =>
+            if (!polling) Device.StartTimer(TimeSpan.FromSeconds(5), () =>
             {
                 if (restart)
                 {
                     Refresh(false);
                 }
-                return restart;
+                return polling = restart;
             });
+            polling = true;
             await Refresh(true);
         }
         async Task Refresh(bool showbusy)
@@ -136,6 +142,7 @@ namespace VeldaZo.Views
                         {
                             await DisplayAlert("Error", "Invalid Access!", "Ok");
                             Application.Current.MainPage = new ServersPage();
+                            return;
                         }
                         if (!(Status.Equals("NOCHANGE")))
                         {

@@ -50,6 +50,7 @@ namespace VeldaZo.Views
                 // Shows the spinner while the disconnect runs.
                 overlay.IsVisible = true;
                 //disconnect server
+                Task logout = Task.CompletedTask;
                 if(Main.ActiveServer != null && Main.ActiveServer.Connected ==true)
                 {
                     lblInfo.Text = "Disconnecting ...";
@@ -62,10 +63,10 @@ namespace VeldaZo.Views
                         Task = "Logout"
                     };
                     var myAPIx = RestService.For<API.ICloudServerAPI>(Main.ActiveServer.ServerAddress);
-                    myAPIx.UserTask(loginPage);
+                    logout = myAPIx.UserTask(loginPage);
                 }
-                //exit app
-                Process.KillProcess(Process.MyPid());
+                //exit app once the server has answered the logout
+                logout.ContinueWith(t => Process.KillProcess(Process.MyPid()));
             }
         }
 

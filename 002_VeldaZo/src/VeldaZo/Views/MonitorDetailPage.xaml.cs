@@ -22,6 +22,9 @@ namespace VeldaZo.Views
         private MonitorItem group = new MonitorItem();
         private string checksum = "";
         private bool restart = true;
+        // True while a polling timer is alive: a page that comes back before its next tick keeps
+        // that timer instead of starting another one.
+        bool polling;
         public MonitorDetailPage(MonitorItem item)
         {
             InitializeComponent();
@@ -65,14 +68,15 @@ namespace VeldaZo.Views
                 group = item;
                 stackItems.IsVisible = true;
                 Refresh();
-                Device.StartTimer(TimeSpan.FromSeconds(15), () =>
+                if (!polling) Device.StartTimer(TimeSpan.FromSeconds(15), () =>
                 {
                     if (restart)
                     {
                         Refresh();
                     }
-                    return restart;
+                    return polling = restart;
                 });
+                polling = true;
             }
         }
 
@@ -86,14 +90,15 @@ namespace VeldaZo.Views
             if(!group.Name.Equals(""))
             {
                 restart = true;
-                Device.StartTimer(TimeSpan.FromSeconds(15), () =>
+                if (!polling) Device.StartTimer(TimeSpan.FromSeconds(15), () =>
                 {
                     if (restart)
                     {
                         Refresh();
                     }
-                    return restart;
+                    return polling = restart;
                 });
+                polling = true;
 
                 Refresh();
             }
@@ -102,14 +107,15 @@ namespace VeldaZo.Views
         private async void DetailPage_Disappearing(object sender, EventArgs e)
         {
             restart = true;
-            Device.StartTimer(TimeSpan.FromSeconds(15), () =>
+            if (!polling) Device.StartTimer(TimeSpan.FromSeconds(15), () =>
             {
                 if (restart)
                 {
                     Refresh();
                 }
-                return restart;
+                return polling = restart;
             });
+            polling = true;
             await Refresh();
         }
 
@@ -138,6 +144,7 @@ namespace VeldaZo.Views
                         {
                             await DisplayAlert("Error", "Invalid Access!", "Ok");
                             Application.Current.MainPage = new ServersPage();
+                            return;
                         }
 
                         if (!Status.Equals("NOCHANGE"))

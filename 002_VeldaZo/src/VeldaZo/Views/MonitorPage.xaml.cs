@@ -16,6 +16,9 @@ namespace VeldaZo.Views
     public partial class MonitorPage : ContentPage
     {
         bool shown,restart = true;
+        // True while a polling timer is alive: a page that comes back before its next tick keeps
+        // that timer instead of starting another one.
+        bool polling;
         private ICloudServerAPI myAPI;
         string checksum = "";
         private TapGestureRecognizer tapGestureRecognizer;
@@ -50,13 +53,14 @@ namespace VeldaZo.Views
             shown = true;
             _ = Refresh(true);
             // The timer keeps going while restart is true. Returning false stops it for good,
-            // which is why every resume starts a new timer.
-            Device.StartTimer(TimeSpan.FromSeconds(15), () =>
+            // which is why a resume starts a new timer once the old one has stopped.
+            if (!polling) Device.StartTimer(TimeSpan.FromSeconds(15), () =>
             {
                 if (restart)
                     _ = Refresh(true);
-                return restart;
+                return polling = restart;
             });
+            polling = true;
         }
 
         protected override void OnDisappearing()
@@ -72,12 +76,13 @@ namespace VeldaZo.Views
             {
                 // shown is only ever set to true, so this turns polling back on.
                 restart = shown;
-                Device.StartTimer(TimeSpan.FromSeconds(15), () =>
+                if (!polling) Device.StartTimer(TimeSpan.FromSeconds(15), () =>
                 {
                     if (restart)
                         _ = Refresh(false);
-                    return restart;
+                    return polling = restart;
                 });
+                polling = true;
                 _ = Refresh(false);
             }
 
@@ -90,12 +95,13 @@ namespace VeldaZo.Views
         private async void DetailPage_Disappearing(object sender, EventArgs e)
         {
             restart = true;
-            Device.StartTimer(TimeSpan.FromSeconds(15), () =>
+            if (!polling) Device.StartTimer(TimeSpan.FromSeconds(15), () =>
             {
                 if (restart)
                     _ = Refresh(false);
-                return restart;
+                return polling = restart;
             });
+            polling = true;
             await Refresh(true);
         }
 
@@ -108,6 +114,7 @@ namespace VeldaZo.Views
             if (!isBusy)
             {
                 isBusy = true;
+                aiBusy.IsVisible = showbusy;
                 try
                 {
                     //Get info
@@ -128,9 +135,8 @@ namespace VeldaZo.Views
                         {
                             await DisplayAlert("Error", "Invalid Access!", "Ok");
                             Application.Current.MainPage = new ServersPage();
+                            return;
                         }
-                        // The invalid-access branch has no return, so execution carries on here
-                        // after the main page has been swapped.
                         if (!Status.Equals("NOCHANGE"))
                         {
 
@@ -243,9 +249,11 @@ namespace VeldaZo.Views
                     else
                     {
                         // The finally block also clears these, so the busy state is already off
-                        // before the alert is awaited.
+                        // before the alert is awaited. Polling stops, so the alert is not shown
+                        // again at every tick.
                         isBusy = false;
                         aiBusy.IsVisible = false;
+                        restart = false;
                         await DisplayAlert("No Info", "There are no monitored items!\n", "Ok");
                     }
                 }

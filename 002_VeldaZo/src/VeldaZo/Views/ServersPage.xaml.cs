@@ -79,7 +79,6 @@ namespace VeldaZo.Views
                 }
             };
             LoadServers();
-            RefreshServers();
         }
 
 
@@ -100,6 +99,8 @@ namespace VeldaZo.Views
             catch (Exception)
             {
             }
+            // The cards are built once the stored list has been read.
+            RefreshServers();
         }
 
         async void RefreshServers()

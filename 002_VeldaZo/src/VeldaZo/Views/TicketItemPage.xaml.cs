@@ -62,6 +62,7 @@ namespace VeldaZo.Views
                 {
                     await DisplayAlert("Error", "Invalid Access!", "Ok");
                     Application.Current.MainPage = new ServersPage();
+                    return;
                 }
                 Int32 oid = 0;
                 bool defaultsubmit = true;
@@ -769,6 +770,7 @@ namespace VeldaZo.Views
                         if (myAI.AutomationId == ("ai" + id))
                         {
                             myAI.IsVisible = true;
+                            break;
                         }
                     }
                 }
@@ -1027,8 +1029,9 @@ namespace VeldaZo.Views
                         tv = VariableList.Find(x => x.Id == myItem.AutomationId);
                         if (tv != null)
                         {
-                            MetaDataItem metaDataOption1 = tv.metaData.Find(x => x.Id == myItem.Items[myItem.SelectedIndex]);
-                            tv.varData = metaDataOption1.Data;
+                            // No selection (index -1) sends an empty value.
+                            MetaDataItem metaDataOption1 = myItem.SelectedIndex < 0 ? null : tv.metaData.Find(x => x.Id == myItem.Items[myItem.SelectedIndex]);
+                            tv.varData = metaDataOption1 == null ? "" : metaDataOption1.Data;
                         }
                     }
                     if (uic.GetType() == typeof(Editor))//Multi line input
@@ -1057,8 +1060,10 @@ namespace VeldaZo.Views
                                 //if fileupload
                                 tv.varData = Main.UploadPath + "\\" + TicketID + "\\" + Regex.Replace(myItem.Text, "File to upload: (.*)", "$1");
                                 UploadItem myUploadItem = uploadFiles.Find(x => x.Id == id);
-                                await UploadFile(myUploadItem.File, myUploadItem.Photo);
-                                uploadFiles.Remove(myUploadItem);
+                                if (!await UploadFile(myUploadItem.File, myUploadItem.Photo))
+                                {
+                                    return;
+                                }
                             }
                         }
                     }
@@ -1108,6 +1113,7 @@ namespace VeldaZo.Views
                 {
                     await DisplayAlert("Error", "Invalid Access!", "Ok");
                     Application.Current.MainPage = new ServersPage();
+                    return;
                 }
 
                 if (Status.StartsWith("ERROR") == false)
@@ -1202,7 +1208,6 @@ namespace VeldaZo.Views
                 overlay.IsVisible = false;
                 cmdSubmit.IsVisible = true;
                 cmdAbort.IsVisible = false;
-                uploadFiles = new List<UploadItem>();
                 lblUploadStatus.IsVisible = false;
                 lblUploadStatus.Text = "";
                 lblStatus.Text = "";
@@ -1211,10 +1216,12 @@ namespace VeldaZo.Views
 
         private async void ResultPage_Disappearing(object sender, EventArgs e)
         {
+            // The reload clears the upload labels, so the files they showed are dropped too.
+            uploadFiles = new List<UploadItem>();
             await LoadTicket(myTicket.Name, true);
         }
 
-        private async Task UploadFile(Plugin.FilePicker.Abstractions.FileData myFile, Plugin.Media.Abstractions.MediaFile myPhoto)
+        private async Task<bool> UploadFile(Plugin.FilePicker.Abstractions.FileData myFile, Plugin.Media.Abstractions.MediaFile myPhoto)
         {
             try
             {
@@ -1245,20 +1252,22 @@ namespace VeldaZo.Views
                         if (!response.IsSuccessStatusCode)
                         {
                             await DisplayAlert("Upload Error", response.ReasonPhrase, "Ok");
-                            return;
+                            return false;
                         }
                         lblUploadStatus.Text += "done\n";
                     }
                 }
-
+                return true;
             }
             catch (Exception ex)
             {
                 await DisplayAlert("Upload Error", ex.Message, "Ok");
             }
+            return false;
         }
         async void Wb_Navigating(object sender, WebNavigatingEventArgs e)
         {
+            e.Cancel = true;
             await Launcher.OpenAsync(e.Url);
         }
 

@@ -117,14 +117,15 @@ namespace VeldaZo.Views
                 };
 
                 var Status = await myAPI.UserTask(request);
+                // A later selection owns the content now; this one stops after each request.
+                if (pickTickets.SelectedItem?.ToString() != selTicket.Name) return;
                 Status = Encoding.ASCII.GetString(Convert.FromBase64String(Status.Substring(1, Status.Length - 2)));
 
-                // Unlike LoadTickets there is no return here, so parsing continues on the error
-                // text after the page is replaced.
                 if (Status == @"ERROR:INVALID ACCESS")
                 {
                     await DisplayAlert("Error", @"Invalid Access!", "Ok");
                     Application.Current.MainPage = new ServersPage();
+                    return;
                 }
 
                 // Content items are separated by "]:[" and their fields by "]#["; the first field
@@ -148,6 +149,7 @@ namespace VeldaZo.Views
                             // Awaited per item, so labels keep the server's order but each
                             // directive costs a round trip.
                             var parsedText = await GetDefaultText(item.Split(new string[] { @"]#[" }, StringSplitOptions.None)[5]);
+                            if (pickTickets.SelectedItem?.ToString() != selTicket.Name) return;
 
                             newLabel.Text = parsedText;
                             slContent.Children.Add(newLabel);
