@@ -91,7 +91,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FileIsUploadedAgainWhenSubmittedAgain()
+        public void FileIsUploadedForEachSubmitAndAFailedUploadStopsIt()
         {
             using var phone = new Phone();
             phone.SignIn();
@@ -102,21 +102,11 @@ namespace Tests
             Assert.Contains("uploadid3 Label \"File to upload: input.txt\"", phone.Do("answer Ok\nwait 1"));
             Assert.Contains("| input.txt download", phone.Do("tap Start Job\nwait 3"));
             Assert.Equal(2, phone.Server.Submitted.Select(v => v["inputfile"]).Distinct().Count());
-        }
-
-        [Fact]
-        public void FailedUploadIsNotSubmitted()
-        {
-            using var phone = new Phone();
-            phone.SignIn();
-            var file = Path.Combine(phone.Storage, "input.txt");
-            Directory.CreateDirectory(phone.Storage);
-            File.WriteAllText(file, "hello upload");
-            phone.Do("menu Tickets\npick pickTickets Run Report\ntap Start Ticket\ntap Select File\nfile " + file);
+            phone.Do("back\ntap Select File\nfile " + file);
             File.Delete(file);
             Assert.Contains("[alert] Upload Error:", phone.Do("tap Start Job"));
             Assert.DoesNotContain("[alert]", phone.Do("answer Ok"));
-            Assert.Empty(phone.Server.Submitted);
+            Assert.Equal(2, phone.Server.Submitted.Count);
         }
 
         [Theory]
