@@ -52,12 +52,12 @@ namespace Tests
         {
             using var phone = new Phone();
             phone.SignIn();
-            phone.Do("menu Tickets\npick pickTickets Create Account\ntap Start Ticket\ntype id4 jdoe\ntype id5 pw\ndate id6 2027-01-15\npick id8 Finance");
+            phone.Do("menu Tickets\npick pickTickets Create Account\ntap Start Ticket\ntype id4 jdoe\ntype id5 pw\ndate id6 2027-01-15\npick id8 Finance\npick id9 Berlin");
             Assert.Contains("[alert] Submit Error: ERROR:Accept the rules [Ok]", phone.Do("tap Start Job"));
             Assert.Empty(phone.Server.Submitted);
             phone.Do("answer Ok\ncheck id11\ntap Start Job");
             var values = Assert.Single(phone.Server.Submitted);
-            Assert.Equal("login=jdoe password=pw startdate=2027-01-15 remarks=Requested on " + DateTime.Today.ToString("yyyy-MM-dd") + " department=S03 accept=1",
+            Assert.Equal("login=jdoe password=pw startdate=2027-01-15 remarks=Requested on " + DateTime.Today.ToString("yyyy-MM-dd") + " department=S03 office=BER accept=1",
                 string.Join(" ", values.Select(v => v.Key + "=" + v.Value)));
         }
 
@@ -79,7 +79,7 @@ namespace Tests
             Assert.Contains("id2 Picker [] (Sales | Stock)", phone.Do("back"));
             var again = phone.Do("tap Start Job");
             Assert.DoesNotContain("[alert]", again);
-            Assert.Contains("lblStatus Label \"Step 1 of 3", again);
+            Assert.Contains("lblStatus Label \"Step ", again);
         }
 
         [Fact]

@@ -1034,6 +1034,16 @@ namespace VeldaZo.Views
                             tv.varData = metaDataOption1 == null ? "" : metaDataOption1.Data;
                         }
                     }
+                    if (uic.GetType() == typeof(ListView))//Selection list (Listbox)
+                    {
+                        ListView myItem = (ListView)uic;
+                        tv = VariableList.Find(x => x.Id == myItem.AutomationId);
+                        if (tv != null)
+                        {
+                            MetaDataItem metaDataOption1 = myItem.SelectedItem == null ? null : tv.metaData.Find(x => x.Id == myItem.SelectedItem.ToString());
+                            tv.varData = metaDataOption1 == null ? "" : metaDataOption1.Data;
+                        }
+                    }
                     if (uic.GetType() == typeof(Editor))//Multi line input
                     {
                         Editor myItem = (Editor)uic;
