@@ -42,7 +42,6 @@ namespace VeldaZo.Views
                 // that Image.
                 if (s.GetType() == typeof(Image))
                 {
-                    Image branonix = (Image)s;
                     Launcher.OpenAsync("https://www.vendor.example");
                 }
             };

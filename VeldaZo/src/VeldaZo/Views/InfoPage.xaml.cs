@@ -118,11 +118,11 @@ namespace VeldaZo.Views
                 // The reply is a JSON string literal, so the first and last characters are its
                 // quotes. A reply shorter than two characters throws, which lands in the catch
                 // below.
-                var encData = jsonRes.Substring(1, jsonRes.Length - 2).ToString();                                                                                                                                                                                                                                                                                                                                                                                                                              // Remove the starting and ending quotes
+                var encData = jsonRes.Substring(1, jsonRes.Length - 2); // Remove the starting and ending quotes
                 // The unquoted body is Base64 text. Invalid Base64 throws FormatException, and any
                 // non-ASCII byte in the decoded payload comes out as '?' because ASCII decoding is
                 // used.
-                jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData));                                                                                                                                                                                                                                                                                                                                                                                      // Convert back to a string
+                jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData)); // Convert back to a string
 
                 // The server reports failure inside the decoded payload rather than through the
                 // HTTP status, so a successful call can still carry an "ERROR..." text. StartsWith
@@ -139,9 +139,8 @@ namespace VeldaZo.Views
                     lblUptime.Text = "?";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var errorMsg = ex.Message;
                 lblUptime.Text = "??";
             }
             finally
@@ -169,8 +168,8 @@ namespace VeldaZo.Views
 
                 string jsonRes = await myAPI.UserTask(myTask);
 
-                var encData = jsonRes.Substring(1, jsonRes.Length - 2).ToString();                                                                                                                                                                                                                                                                                                                                                                                                                              // Remove the starting and ending quotes
-                jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData));                                                                                                                                                                                                                                                                                                                                                                                      // Convert back to a string
+                var encData = jsonRes.Substring(1, jsonRes.Length - 2); // Remove the starting and ending quotes
+                jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData)); // Convert back to a string
 
                 if (!jsonRes.StartsWith("ERROR"))
                 {
@@ -183,9 +182,8 @@ namespace VeldaZo.Views
                     lblLicense.Text = "?";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var errorMsg = ex.Message;
                 lblLicense.Text = "??";
             }
             finally
@@ -224,8 +222,8 @@ namespace VeldaZo.Views
 
                     string jsonRes = await myAPI.UserTask(myTask);
 
-                    var encData = jsonRes.Substring(1, jsonRes.Length - 2).ToString();                                                                                                                                                                                                                                                                                                                                                                                                                              // Remove the starting and ending quotes
-                    jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData));                                                                                                                                                                                                                                                                                                                                                                                      // Convert back to a string
+                    var encData = jsonRes.Substring(1, jsonRes.Length - 2); // Remove the starting and ending quotes
+                    jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData)); // Convert back to a string
 
                     lblDaemonStatus.Text = jsonRes;
 
@@ -288,8 +286,8 @@ namespace VeldaZo.Views
 
                 string jsonRes = await myAPI.UserTask(myTask);
 
-                var encData = jsonRes.Substring(1, jsonRes.Length - 2).ToString();                                                                                                                                                                                                                                                                                                                                                                                                                              // Remove the starting and ending quotes
-                jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData));                                                                                                                                                                                                                                                                                                                                                                                      // Convert back to a string
+                var encData = jsonRes.Substring(1, jsonRes.Length - 2); // Remove the starting and ending quotes
+                jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData)); // Convert back to a string
 
 
                 lblMonitorStatus.Text = jsonRes;
@@ -352,8 +350,8 @@ namespace VeldaZo.Views
 
                         string jsonRes = await myAPI.UserTask(myTask);
 
-                        var encData = jsonRes.Substring(1, jsonRes.Length - 2).ToString();                                                                                                                                                                                                                                                                                                                                                                                                                              // Remove the starting and ending quotes
-                        jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData));                                                                                                                                                                                                                                                                                                                                                                                      // Convert back to a string
+                        var encData = jsonRes.Substring(1, jsonRes.Length - 2); // Remove the starting and ending quotes
+                        jsonRes = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(encData)); // Convert back to a string
 
                         // The decoded payload is shown as the toast text either way. Only the
                         // colour distinguishes success from an "ERROR..." reply.
