@@ -55,15 +55,15 @@ namespace VeldaZo.Views
                 {
                     lblInfo.Text = "Disconnecting ...";
 
-                    var loginPage = new UserTask
+                    var logoutTask = new UserTask
                     {
                         Token = Main.MainUser.Token,
                         DeviceID = Main.DeviceID,
                         Param1 = new string[] { },
                         Task = "Logout"
                     };
-                    var myAPIx = RestService.For<API.ICloudServerAPI>(Main.ActiveServer.ServerAddress);
-                    logout = myAPIx.UserTask(loginPage);
+                    var logoutAPI = RestService.For<API.ICloudServerAPI>(Main.ActiveServer.ServerAddress);
+                    logout = logoutAPI.UserTask(logoutTask);
                 }
                 //exit app once the server has answered the logout
                 logout.ContinueWith(t => Process.KillProcess(Process.MyPid()));
@@ -73,7 +73,7 @@ namespace VeldaZo.Views
         async Task Login()
         {
             overlay.IsVisible = true;
-            var loginPage = new LoginUser
+            var loginUser = new LoginUser
             {
                 Username = Main.ActiveServer.Username,
                 Password = Main.ActiveServer.Password,
@@ -81,32 +81,32 @@ namespace VeldaZo.Views
             };
             try
             {
-                var token = await myAPI.LoginUser(loginPage);
+                var reply = await myAPI.LoginUser(loginUser);
                 // The reply is one string of KEY{value} pairs. LOGIN holds "OK" on success;
                 // otherwise it holds the text shown to the user.
-                string tokenVal = GetSetting(token, "LOGIN");
-                if (tokenVal == "OK")
+                string loginResult = GetSetting(reply, "LOGIN");
+                if (loginResult == "OK")
                 {
                     Main.MainUser = new User();
-                    Main.MainUser.WEB_USER = GetSetting(token, "WEBUSER");
-                    Main.MainUser.Token = GetSetting(token, "TOKEN");
-                    Main.UploadPath = GetSetting(token, "SYSTEMINFO_UPLOADPATH").Replace(@"\\", @"\");
-                    Main.infoVersion = GetSetting(token, "SYSTEMINFO_VERSION");
-                    Main.infoNumDaemons = GetSetting(token, "SYSTEMINFO_DAEMONS");
-                    Main.infoComputername = GetSetting(token, "SYSTEMINFO_COMPUTERNAME");
+                    Main.MainUser.WEB_USER = GetSetting(reply, "WEBUSER");
+                    Main.MainUser.Token = GetSetting(reply, "TOKEN");
+                    Main.UploadPath = GetSetting(reply, "SYSTEMINFO_UPLOADPATH").Replace(@"\\", @"\");
+                    Main.infoVersion = GetSetting(reply, "SYSTEMINFO_VERSION");
+                    Main.infoNumDaemons = GetSetting(reply, "SYSTEMINFO_DAEMONS");
+                    Main.infoComputername = GetSetting(reply, "SYSTEMINFO_COMPUTERNAME");
                     //priviledges
-                    Main.MainUser.Administrator = (GetSetting(token, "ADMIN") == "1" ? true : false);
+                    Main.MainUser.Administrator = (GetSetting(reply, "ADMIN") == "1" ? true : false);
                     if (Main.MainUser.Administrator)
                         Main.MainUser.Group = "Administrators";
                     else
                         Main.MainUser.Group = "Users";
-                    Main.MainUser.AllowDaemonStatus = (GetSetting(token, "ALLOWSERVICES") == "1" ? true : false);
-                    Main.MainUser.AllowControlDaemons = (GetSetting(token, "ALLOWCONTROLSERVICES") == "1" ? true : false);
-                    Main.MainUser.AllowTickets = (GetSetting(token, "ALLOWTICKETS") == "1" ? true : false);
-                    Main.MainUser.AllowLogging = (GetSetting(token, "ALLOWLOGGING") == "1" ? true : false);
-                    Main.MainUser.AuthorizedDaemons = GetSetting(token, "SERVICESLIST");
-                    Main.MainUser.AllowProcesMonitor = (GetSetting(token, "ALLOWPROCESMONITOR") == "1" ? true : false);
-                    Main.MainUser.ProcesMonitorServers = GetSetting(token, "PROCESMONITORSERVERS");
+                    Main.MainUser.AllowDaemonStatus = (GetSetting(reply, "ALLOWSERVICES") == "1" ? true : false);
+                    Main.MainUser.AllowControlDaemons = (GetSetting(reply, "ALLOWCONTROLSERVICES") == "1" ? true : false);
+                    Main.MainUser.AllowTickets = (GetSetting(reply, "ALLOWTICKETS") == "1" ? true : false);
+                    Main.MainUser.AllowLogging = (GetSetting(reply, "ALLOWLOGGING") == "1" ? true : false);
+                    Main.MainUser.AuthorizedDaemons = GetSetting(reply, "SERVICESLIST");
+                    Main.MainUser.AllowProcesMonitor = (GetSetting(reply, "ALLOWPROCESMONITOR") == "1" ? true : false);
+                    Main.MainUser.ProcesMonitorServers = GetSetting(reply, "PROCESMONITORSERVERS");
 
                     Main.MainUser.LoggedOn = true;
                     // Logout only tells the server when this flag is set, so it is set only after
@@ -119,7 +119,7 @@ namespace VeldaZo.Views
                 }
                 else
                 {
-                    await DisplayAlert("Login Failed", tokenVal, "Ok");
+                    await DisplayAlert("Login Failed", loginResult, "Ok");
                     // Failure still opens the master page, but StartPage "Servers" sends the user
                     // back to server selection.
                     Main.ActiveServer.StartPage = "Servers";
@@ -139,15 +139,15 @@ namespace VeldaZo.Views
             }
            
         }
-        string GetSetting(string token, string value)
+        string GetSetting(string reply, string key)
         {
             string val = "";
             // Looks for KEY{value} in the reply and returns the text between the braces, e.g.
             // "LOGIN{OK}TOKEN{ab12}" with "TOKEN" gives "ab12". The leading greedy .* makes the
             // last match win. A missing key returns "".
-            if (Regex.IsMatch(token, ".*" + value + @"\{([^\}]*)\}.*"))
+            if (Regex.IsMatch(reply, ".*" + key + @"\{([^\}]*)\}.*"))
             {
-                val = Regex.Replace(token, ".*" + value + @"\{([^\}]*)\}.*", "$1");
+                val = Regex.Replace(reply, ".*" + key + @"\{([^\}]*)\}.*", "$1");
             }
             return val;
         }

@@ -97,10 +97,9 @@ namespace VeldaZo.Views
 
         public async System.Threading.Tasks.Task NavigateFromMenu(int id)
         { 
-            var page = new NavigationPage();
             // Null marks "no navigation": unknown ids and the signed-out cases for guarded items
             // leave the current detail unchanged.
-            page = null;
+            NavigationPage page = null;
 
             switch (id)
             {

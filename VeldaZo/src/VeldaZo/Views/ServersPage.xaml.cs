@@ -32,8 +32,7 @@ namespace VeldaZo.Views
                     if (Main.ActiveServer != null && Main.ActiveServer.Connected)
                     {
                         //Logout
-                        var T = Main.DeviceID;
-                        var Task = new UserTask
+                        var logoutTask = new UserTask
                         {
                             Token = Main.MainUser.Token,
                             DeviceID = Main.DeviceID,
@@ -42,14 +41,14 @@ namespace VeldaZo.Views
                         }
                  ;
                         myAPI = RestService.For<ICloudServerAPI>(Main.ActiveServer.ServerAddress);
-                        myAPI.UserTask(Task);
+                        myAPI.UserTask(logoutTask);
                     }
 
-                    StackLayout sl = (StackLayout)s;
+                    StackLayout runStack = (StackLayout)s;
                     // The tap handler is shared by every card, so the sender's AutomationId
                     // identifies the card. Dropping the 4-character "run_" prefix leaves the
                     // server Id, e.g. "run_7" gives "7".
-                    var Id = sl.AutomationId.Substring(4, sl.AutomationId.Length - 4);
+                    var Id = runStack.AutomationId.Substring(4, runStack.AutomationId.Length - 4);
                     // Main.ActiveServer is reassigned even when no Id matches, leaving it null.
                     Main.ActiveServer = Main.userServers.Find(x => x.Id == Id);
                     // Replacing MainPage discards the current navigation stack rather than pushing
@@ -63,10 +62,10 @@ namespace VeldaZo.Views
                 // Only the edit Image carries this recognizer; the check guards the cast below.
                 if (s.GetType() == typeof(Image))
                 {
-                    Image sl = (Image)s;
+                    Image imgEdit = (Image)s;
                     // Same scheme as the run handler, with the 5-character "edit_" prefix, e.g.
                     // "edit_7" gives "7".
-                    var Id = sl.AutomationId.Substring(5, sl.AutomationId.Length - 5);
+                    var Id = imgEdit.AutomationId.Substring(5, imgEdit.AutomationId.Length - 5);
                     Main.EditServer = Main.userServers.Find(x => x.Id == Id);
                     if (Main.EditServer != null)
                     {
@@ -107,8 +106,8 @@ namespace VeldaZo.Views
         {
             try
             {
-                var x = 0;
-                var y = 0;
+                var row = 0;
+                var column = 0;
                 // The grid is rebuilt from scratch on each refresh, including after the settings
                 // page closes, so old cards must be removed first.
                 gridServers.Children.Clear();
@@ -126,14 +125,14 @@ namespace VeldaZo.Views
                         Margin = 0,
                         BackgroundColor = Color.WhiteSmoke
                     };
-                    var vsl = new StackLayout()
+                    var cardStack = new StackLayout()
                     {
                         Orientation = StackOrientation.Horizontal,
                         HorizontalOptions = LayoutOptions.FillAndExpand,
                         VerticalOptions = LayoutOptions.CenterAndExpand
                     };
 
-                    var hsl = new StackLayout()
+                    var runStack = new StackLayout()
                     {
                         AutomationId = "run_" + server.Id,
                         Orientation = StackOrientation.Horizontal,
@@ -146,14 +145,14 @@ namespace VeldaZo.Views
                         HeightRequest = 48
                     };
 
-                    var lblDesc = new Label
+                    var lblName = new Label
                     {
                         Text = server.Name,
                         FontSize = 18,
                         TextColor = Color.Black,
                         FontAttributes = FontAttributes.Bold
                     };
-                    var lblName = new Label
+                    var lblDesc = new Label
                     {
                         Text = server.Description,
                         FontSize = 15,
@@ -180,20 +179,20 @@ namespace VeldaZo.Views
                     };
 
                     // The same recognizer instances are shared across all cards.
-                    hsl.GestureRecognizers.Add(tapGestureRecognizerRun);
+                    runStack.GestureRecognizers.Add(tapGestureRecognizerRun);
                     imgEdit.GestureRecognizers.Add(tapGestureRecognizerEdit);
-                    nameDescStack.Children.Add(lblDesc);
                     nameDescStack.Children.Add(lblName);
+                    nameDescStack.Children.Add(lblDesc);
                     editStack.Children.Add(imgEdit);
-                    hsl.Children.Add(image);
-                    hsl.Children.Add(nameDescStack);
-                    vsl.Children.Add(hsl);
-                    vsl.Children.Add(editStack);
-                    frame.Content = vsl;
-                    // Grid.Children.Add takes (view, left, top). y stays 0, so every card sits in
-                    // column 0 and x puts each server on its own row.
-                    gridServers.Children.Add(frame, y, x);
-                    x++;
+                    runStack.Children.Add(image);
+                    runStack.Children.Add(nameDescStack);
+                    cardStack.Children.Add(runStack);
+                    cardStack.Children.Add(editStack);
+                    frame.Content = cardStack;
+                    // Grid.Children.Add takes (view, left, top). column stays 0, so every card sits
+                    // in column 0 and row puts each server on its own row.
+                    gridServers.Children.Add(frame, column, row);
+                    row++;
 
                 }
             }
