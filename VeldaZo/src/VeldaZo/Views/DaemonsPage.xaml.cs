@@ -42,14 +42,13 @@ namespace VeldaZo.Views
                 // Only the tile Frames carry this recognizer. The type check guards the cast.
                 if (s.GetType() == typeof(Frame))
                 {
-                    Frame myItem;
-                    myItem = (Frame)s;
+                    Frame tile = (Frame)s;
                     // The tile is matched to its data through AutomationId. A null result means
                     // the list was rebuilt after the tap, and the tap is ignored.
-                    DaemonItem Item = DaemonList.Find(x => x.Id == myItem.AutomationId);
-                    if (Item != null)
+                    DaemonItem item = DaemonList.Find(x => x.Id == tile.AutomationId);
+                    if (item != null)
                     {
-                        DaemonDetailPage det = new DaemonDetailPage(Item);
+                        DaemonDetailPage det = new DaemonDetailPage(item);
                         // When the detail page closes, polling is turned back on and the list is
                         // reloaded.
                         det.Disappearing += DetailPage_Disappearing;
@@ -164,14 +163,14 @@ namespace VeldaZo.Views
                                 // separator leaves an empty record, which is skipped. A record
                                 // with fewer than four fields throws, and that counts as a failed
                                 // connection.
-                                foreach (string s in Status.Split(new string[] { "]@[" }, StringSplitOptions.None))
+                                foreach (string record in Status.Split(new string[] { "]@[" }, StringSplitOptions.None))
                                 {
-                                    if (s != "")
+                                    if (record != "")
                                     {
-                                        string name = s.Split(new string[] { "]#[" }, StringSplitOptions.None)[0];
-                                        string state = s.Split(new string[] { "]#[" }, StringSplitOptions.None)[1];
-                                        string desc = s.Split(new string[] { "]#[" }, StringSplitOptions.None)[2];
-                                        string status = s.Split(new string[] { "]#[" }, StringSplitOptions.None)[3];
+                                        string name = record.Split(new string[] { "]#[" }, StringSplitOptions.None)[0];
+                                        string state = record.Split(new string[] { "]#[" }, StringSplitOptions.None)[1];
+                                        string desc = record.Split(new string[] { "]#[" }, StringSplitOptions.None)[2];
+                                        string health = record.Split(new string[] { "]#[" }, StringSplitOptions.None)[3];
 
                                         DaemonItem Item = new DaemonItem();
                                         // The "id" + name value is also the tile's AutomationId,
@@ -181,12 +180,9 @@ namespace VeldaZo.Views
                                         Item.Name = name;
                                         Item.Description = desc;
                                         Item.Status = state;
-                                        Item.Responsive = s.Split(new string[] { "]#[" }, StringSplitOptions.None)[3];
+                                        Item.Responsive = record.Split(new string[] { "]#[" }, StringSplitOptions.None)[3];
                                         DaemonList.Add(Item);
-                                        Frame newButton;
-
-
-                                        newButton = new Frame
+                                                                                Frame tile = new Frame
                                         {
                                             AutomationId = Item.Id,
                                             CornerRadius = 10,
@@ -229,33 +225,33 @@ namespace VeldaZo.Views
                                             };
                                             sl.Children.Add(lbl2);
                                         }
-                                        newButton.GestureRecognizers.Add(tapGestureRecognizer);
+                                        tile.GestureRecognizers.Add(tapGestureRecognizer);
 
-                                        newButton.Content = sl;
+                                        tile.Content = sl;
                                         // Tile colour depends first on the state. Only "Running"
                                         // looks at the health field.
                                         switch (state)
                                         {
                                             case "Running":
-                                                switch (status)
+                                                switch (health)
                                                 {
-                                                    case "healthy": newButton.BackgroundColor = Color.Green;
+                                                    case "healthy": tile.BackgroundColor = Color.Green;
                                                         break;
-                                                    case "stale": newButton.BackgroundColor = Color.FromHex("#a0c30d");
+                                                    case "stale": tile.BackgroundColor = Color.FromHex("#a0c30d");
                                                         break;
                                                     default: //"unknown"
-                                                        newButton.BackgroundColor = Color.DarkKhaki;
+                                                        tile.BackgroundColor = Color.DarkKhaki;
                                                         break;
                                                 }
                                                 break;
                                             case "Stopped":
-                                                newButton.BackgroundColor = Color.Red;
+                                                tile.BackgroundColor = Color.Red;
                                                 break;
                                             default: //"unknown"
-                                                newButton.BackgroundColor = Color.DarkKhaki;
+                                                tile.BackgroundColor = Color.DarkKhaki;
                                                 break;
                                         }
-                                        gridDaemons.Children.Add(newButton, col, row);
+                                        gridDaemons.Children.Add(tile, col, row);
 
                                         col++;
                                         // Tiles fill a row left to right, then wrap. With 3
@@ -270,11 +266,11 @@ namespace VeldaZo.Views
                             }
                         }
                     }
-                    catch (Exception errmsg)
+                    catch (Exception ex)
                     {
                         // Any failure here, whether network, decoding or parsing, ends the session
                         // and returns to the master page.
-                        await DisplayAlert("Error", "Could not retrieve data from server!\n" + errmsg.Message, "Ok");
+                        await DisplayAlert("Error", "Could not retrieve data from server!\n" + ex.Message, "Ok");
                         Main.MainUser.LoggedOn = false;
                         Main.ActiveServer.Connected = false;
                         Main.ActiveServer.StartPage = "Servers";

@@ -128,7 +128,7 @@ namespace VeldaZo.Views
                     isBusy = true;
                     try
                     {
-                        UserTask x = new UserTask()
+                        UserTask task = new UserTask()
                         {
                             Token = Main.MainUser.Token,
                             DeviceID = Main.DeviceID,
@@ -136,7 +136,7 @@ namespace VeldaZo.Views
                             Task = "MonitorStatus"
                         };
 
-                        var response = await myAPI.UserTask(x);
+                        var response = await myAPI.UserTask(task);
 
                         string Status = Encoding.ASCII.GetString(Convert.FromBase64String(response.Substring(1, response.Length - 2)));
 
@@ -156,26 +156,26 @@ namespace VeldaZo.Views
                             int col = 0;
                             gridMonitor.Children.Clear();
                             gridMonitor.RowDefinitions.Clear();
-                            foreach (string tmp in Status.Split(new[] { "]@[" }, StringSplitOptions.None))
+                            foreach (string record in Status.Split(new[] { "]@[" }, StringSplitOptions.None))
                             {
-                                if (tmp != "")
+                                if (record != "")
                                 {
-                                    string type = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[0];
-                                    string status = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[1];
-                                    string description = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[2];
-                                    string info = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[3];
-                                    string lastupdate = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[4];
+                                    string name = record.Split(new[] { "]#[" }, StringSplitOptions.None)[0];
+                                    string status = record.Split(new[] { "]#[" }, StringSplitOptions.None)[1];
+                                    string description = record.Split(new[] { "]#[" }, StringSplitOptions.None)[2];
+                                    string info = record.Split(new[] { "]#[" }, StringSplitOptions.None)[3];
+                                    string lastupdate = record.Split(new[] { "]#[" }, StringSplitOptions.None)[4];
 
                                     MonitorItem item = new MonitorItem();
-                                    item.Id = "id" + type;
-                                    item.Name = type;
+                                    item.Id = "id" + name;
+                                    item.Name = name;
                                     item.Status = status;
                                     item.Description = description;
                                     item.LastUpdate = lastupdate;
                                     item.Info = info;
-                                    item.Type = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[5];
-                                    item.Members = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[6];
-                                    item.Category = tmp.Split(new[] { "]#[" }, StringSplitOptions.None)[7];
+                                    item.Type = record.Split(new[] { "]#[" }, StringSplitOptions.None)[5];
+                                    item.Members = record.Split(new[] { "]#[" }, StringSplitOptions.None)[6];
+                                    item.Category = record.Split(new[] { "]#[" }, StringSplitOptions.None)[7];
                                     MonitorList.Add(item);
                                     Frame cell = new Frame();
                                     cell.AutomationId = item.Id;
@@ -186,23 +186,23 @@ namespace VeldaZo.Views
                                     cell.IsClippedToBounds = false;
                                     cell.Padding = 0;
                                     cell.Margin = 0;
-                                    var cellgrid = new StackLayout();
-                                    cellgrid.Orientation = StackOrientation.Vertical;
-                                    cellgrid.HorizontalOptions = LayoutOptions.Center;
-                                    cellgrid.VerticalOptions = LayoutOptions.Center;
+                                    var cellStack = new StackLayout();
+                                    cellStack.Orientation = StackOrientation.Vertical;
+                                    cellStack.HorizontalOptions = LayoutOptions.Center;
+                                    cellStack.VerticalOptions = LayoutOptions.Center;
                                     Image icon = new Image();
                                     icon.Source = item.Category.ToLower() + ".png";
                                     icon.HeightRequest = 32;
                                     icon.Margin = new Thickness(0, 5, 0, 0);
                                     Label label = new Label();
-                                    label.Text = type;
+                                    label.Text = name;
                                     label.TextColor = Color.White;
                                     label.FontAttributes = FontAttributes.Bold;
 
                                     cell.GestureRecognizers.Add(tapGestureRecognizer);
-                                    cellgrid.Children.Add(icon);
-                                    cellgrid.Children.Add(label);
-                                    cell.Content = cellgrid;
+                                    cellStack.Children.Add(icon);
+                                    cellStack.Children.Add(label);
+                                    cell.Content = cellStack;
                                     switch (status)
                                     {
                                         case "Ok":

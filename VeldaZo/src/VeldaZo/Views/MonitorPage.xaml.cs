@@ -157,17 +157,17 @@ namespace VeldaZo.Views
                             // as one after a trailing separator, are skipped. An item with fewer
                             // than eight fields throws IndexOutOfRangeException, which ends in the
                             // catch below.
-                            foreach (string Item in Status.Split(new String[] { "]@[" }, StringSplitOptions.None))
+                            foreach (string record in Status.Split(new String[] { "]@[" }, StringSplitOptions.None))
                             {
-                                if (Item != "")
+                                if (record != "")
                                 {
                                     //separate items
 
-                                    string ID = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[0];
-                                    string newStatus = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[1];
-                                    string Desc = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[2];
-                                    string Info = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[3];
-                                    string LastUpdate = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[4];
+                                    string ID = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[0];
+                                    string newStatus = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[1];
+                                    string Desc = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[2];
+                                    string Info = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[3];
+                                    string LastUpdate = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[4];
                                     //add to list
                                     MonitorItem myMonitorItem = new MonitorItem();
                                     // The "id" prefix makes the tile's AutomationId, which the tap
@@ -178,61 +178,61 @@ namespace VeldaZo.Views
                                     myMonitorItem.Description = Desc;
                                     myMonitorItem.LastUpdate = LastUpdate;
                                     myMonitorItem.Info = Info;
-                                    myMonitorItem.Type = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[5];
-                                    myMonitorItem.Members = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[6];
-                                    myMonitorItem.Category = Item.Split(new String[] { "]#[" }, StringSplitOptions.None)[7];
+                                    myMonitorItem.Type = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[5];
+                                    myMonitorItem.Members = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[6];
+                                    myMonitorItem.Category = record.Split(new String[] { "]#[" }, StringSplitOptions.None)[7];
 
                                     MonitorList.Add(myMonitorItem);
 
                                     //place in grid
-                                    Frame Item1 = new Frame();
-                                    Item1.AutomationId = myMonitorItem.Id;
-                                    Item1.CornerRadius = 10;
-                                    Item1.HasShadow = true;
-                                    Item1.HorizontalOptions = LayoutOptions.FillAndExpand;
-                                    Item1.VerticalOptions = LayoutOptions.FillAndExpand;
-                                    Item1.IsClippedToBounds = false;
-                                    Item1.Padding = 0;
-                                    Item1.Margin = 0;
+                                    Frame tile = new Frame();
+                                    tile.AutomationId = myMonitorItem.Id;
+                                    tile.CornerRadius = 10;
+                                    tile.HasShadow = true;
+                                    tile.HorizontalOptions = LayoutOptions.FillAndExpand;
+                                    tile.VerticalOptions = LayoutOptions.FillAndExpand;
+                                    tile.IsClippedToBounds = false;
+                                    tile.Padding = 0;
+                                    tile.Margin = 0;
 
-                                    StackLayout asub1 = new StackLayout();
-                                    asub1.HorizontalOptions = LayoutOptions.Center;
-                                    asub1.VerticalOptions = LayoutOptions.Center;
+                                    StackLayout tileStack = new StackLayout();
+                                    tileStack.HorizontalOptions = LayoutOptions.Center;
+                                    tileStack.VerticalOptions = LayoutOptions.Center;
                                     Image myImage = new Image();
                                     // The icon file name is the lower-cased category plus ".png".
                                     myImage.Source = myMonitorItem.Category.ToLower() + ".png";
                                     myImage.HeightRequest = 32;
                                     myImage.Margin = new Thickness(0,5, 0, 0);
-                                    Label alb1 = new Label();
-                                    alb1.Text = ID;
-                                    alb1.TextColor = Color.White;
-                                    alb1.HorizontalTextAlignment = TextAlignment.Center;
-                                    alb1.VerticalTextAlignment = TextAlignment.Center;
-                                    alb1.FontAttributes = FontAttributes.Bold;
-                                    Item1.GestureRecognizers.Add(tapGestureRecognizer);
-                                    asub1.Children.Add(myImage);
-                                    asub1.Children.Add(alb1);
-                                    Item1.Content = asub1;
+                                    Label tileLabel = new Label();
+                                    tileLabel.Text = ID;
+                                    tileLabel.TextColor = Color.White;
+                                    tileLabel.HorizontalTextAlignment = TextAlignment.Center;
+                                    tileLabel.VerticalTextAlignment = TextAlignment.Center;
+                                    tileLabel.FontAttributes = FontAttributes.Bold;
+                                    tile.GestureRecognizers.Add(tapGestureRecognizer);
+                                    tileStack.Children.Add(myImage);
+                                    tileStack.Children.Add(tileLabel);
+                                    tile.Content = tileStack;
 
                                     switch (newStatus)
                                     {
                                         case "Ok":
-                                            Item1.BackgroundColor = Color.Green;
+                                            tile.BackgroundColor = Color.Green;
                                             break;
                                         case "Error":
-                                            Item1.BackgroundColor = Color.Red;
+                                            tile.BackgroundColor = Color.Red;
                                             break;
                                         case "Expired":
-                                            Item1.BackgroundColor = Color.Gray;
+                                            tile.BackgroundColor = Color.Gray;
                                             break;
                                         default:
-                                            Item1.BackgroundColor = Color.Orange;
+                                            tile.BackgroundColor = Color.Orange;
                                             break;
                                     }
                                     // Tiles fill row by row, with NumColumnsMonitor columns per
                                     // row. With 3 columns, the fifth item lands at column 1, row
                                     // 1.
-                                    gridMonitor.Children.Add(Item1, x, y);
+                                    gridMonitor.Children.Add(tile, x, y);
                                     x++;
                                     // The comparison is for equality only, so a column count of
                                     // zero or less never wraps and every tile stays on row 0.
