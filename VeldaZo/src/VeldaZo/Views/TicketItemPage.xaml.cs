@@ -49,13 +49,12 @@ namespace VeldaZo.Views
                 template.SetValue(TextCell.TextColorProperty, Application.Current.Resources["ListViewTextColor"]);
                 template.SetBinding(TextCell.TextProperty, ".");
 
-                var DataStructure = new UserTask();
-                DataStructure.Token = Main.MainUser.Token;
-                DataStructure.DeviceID = Main.DeviceID;
-                DataStructure.Param1 = new String[1] { ticket };
-                DataStructure.Task = "GetTicketData";
-                String data = await myAPI.UserTask(DataStructure);
-                String sData = data;
+                var request = new UserTask();
+                request.Token = Main.MainUser.Token;
+                request.DeviceID = Main.DeviceID;
+                request.Param1 = new String[1] { ticket };
+                request.Task = "GetTicketData";
+                String sData = await myAPI.UserTask(request);
                 sData = Encoding.ASCII.GetString(Convert.FromBase64String(sData.Substring(1, sData.Length - 2)));
 
                 if (sData == "ERROR:INVALID ACCESS")
@@ -155,9 +154,7 @@ namespace VeldaZo.Views
                                 if ((!reload) && (item.Split(new String[] { "]#[" }, StringSplitOptions.None)[4] != "1"))
                                 {
                                     // If item is already disabled, don't show it! Not even in interactive tickets!
-                                    Label resultLabel = newLabel;
-                                    var resultInfo = await GetDefaultText(item.Split(new String[] { "]#[" }, StringSplitOptions.None)[5]);
-                                    resultLabel.Text = resultInfo;
+                                    newLabel.Text = await GetDefaultText(item.Split(new String[] { "]#[" }, StringSplitOptions.None)[5]);
                                     slContent.Children.Add(newLabel);
                                 }
                                 break;
@@ -195,9 +192,7 @@ namespace VeldaZo.Views
                                                             string autoLoad = item.Split(new String[] { "]#[" }, StringSplitOptions.None)[5].Split(new String[] { "]-[" }, StringSplitOptions.None)[1];
                                                             if (!autoLoad.Equals(""))
                                                             {
-                                                                Entry resultEntry = thisControl;
-                                                                var result = await GetDefaultText(autoLoad);
-                                                                resultEntry.Text = result;
+                                                                thisControl.Text = await GetDefaultText(autoLoad);
                                                             }
                                                         }
                                                         break;
@@ -249,8 +244,8 @@ namespace VeldaZo.Views
                                         }
                                         newDateTimePicker.Format = dateFormat;
 
-                                        MetaDataItem metaDataOption1 = new MetaDataItem { Id = "format", Data = dateFormat };
-                                        tv.metaData.Add(metaDataOption1);
+                                        MetaDataItem metaDataItem = new MetaDataItem { Id = "format", Data = dateFormat };
+                                        tv.metaData.Add(metaDataItem);
 
                                         slContent.Children.Add(newDateTimePicker);
                                     }
@@ -272,9 +267,7 @@ namespace VeldaZo.Views
                                             string defaultQuery = item.Split(new String[] { "]#[" }, StringSplitOptions.None)[5].Split(new String[] { "]-[" }, StringSplitOptions.None)[1];
                                             if (!defaultQuery.Equals(""))
                                             {
-                                                Entry resultEntry = newEntry;
-                                                var result = await GetDefaultText(defaultQuery);
-                                                resultEntry.Text = result;
+                                                newEntry.Text = await GetDefaultText(defaultQuery);
                                             }
                                         }
                                         slContent.Children.Add(newEntry);
@@ -343,8 +336,8 @@ namespace VeldaZo.Views
                                             {
                                                 autoLoad = Regex.Replace(auto, "^{(.+)}{(.+)}{(.+)}", "$1");
                                             }
-                                            MetaDataItem metaDataOption1 = new MetaDataItem { Id = newItem, Data = Regex.Replace(auto, "^{(.+)}{(.+)}{(.+)}", "$2") };
-                                            tv.metaData.Add(metaDataOption1);
+                                            MetaDataItem metaDataItem = new MetaDataItem { Id = newItem, Data = Regex.Replace(auto, "^{(.+)}{(.+)}{(.+)}", "$2") };
+                                            tv.metaData.Add(metaDataItem);
                                         }
                                     }
 
@@ -424,8 +417,8 @@ namespace VeldaZo.Views
                                             {
                                                 autoLoad = Regex.Replace(auto, "^{(.+)}{(.+)}{(.+)}", "$1");
                                             }
-                                            MetaDataItem metaDataOption1 = new MetaDataItem { Id = name, Data = Regex.Replace(auto, "^{(.+)}{(.+)}{(.+)}", "$2") };
-                                            tv.metaData.Add(metaDataOption1);
+                                            MetaDataItem metaDataItem = new MetaDataItem { Id = name, Data = Regex.Replace(auto, "^{(.+)}{(.+)}{(.+)}", "$2") };
+                                            tv.metaData.Add(metaDataItem);
                                         }
                                     }
                                     if (!autoLoad.Equals(""))
@@ -516,9 +509,7 @@ namespace VeldaZo.Views
                                                             string autoLoad = item.Split(new String[] { "]#[" }, StringSplitOptions.None)[5].Split(new String[] { "]-[" }, StringSplitOptions.None)[1];
                                                             if (!autoLoad.Equals(""))
                                                             {
-                                                                Editor resultEditor = thisControl;
-                                                                var result = await GetDefaultText(autoLoad);
-                                                                resultEditor.Text = result;
+                                                                thisControl.Text = await GetDefaultText(autoLoad);
                                                             }
                                                         }
                                                         break;
@@ -553,9 +544,7 @@ namespace VeldaZo.Views
                                         string defaultQuery = item.Split(new String[] { "]#[" }, StringSplitOptions.None)[5].Split(new String[] { "]-[" }, StringSplitOptions.None)[1];
                                         if (defaultQuery != "")
                                         {
-                                            Editor resultEditor = newEditor;
-                                            var result = await GetDefaultText(defaultQuery);
-                                            resultEditor.Text = result;
+                                            newEditor.Text = await GetDefaultText(defaultQuery);
                                         }
                                     }
                                     slContent.Children.Add(newEditor);
@@ -901,13 +890,13 @@ namespace VeldaZo.Views
                 if (System.Text.RegularExpressions.Regex.IsMatch(data, "(?i:loadfromtable:).+:.+"))
                 {
                     // This is a table query, let the server resolve it
-                    var DataStructure = new UserTask();
-                    DataStructure.Token = Main.MainUser.Token;
-                    DataStructure.DeviceID = Main.DeviceID;
-                    DataStructure.Param1 = new String[2] { Regex.Replace(data.Replace("{CRLF}", ""), "(?i:loadfromtable:)(.+):(.+)", "$1"), Regex.Replace(data.Replace("{CRLF}", ""), "(?i:loadfromtable:)(.+):(.+)", "$2") };
-                    DataStructure.Task = "TicketLoadFromTable";
-                    String name = await myAPI.UserTask(DataStructure);
-                    data = Encoding.ASCII.GetString(Convert.FromBase64String(name.Substring(1, name.Length - 2)));
+                    var request = new UserTask();
+                    request.Token = Main.MainUser.Token;
+                    request.DeviceID = Main.DeviceID;
+                    request.Param1 = new String[2] { Regex.Replace(data.Replace("{CRLF}", ""), "(?i:loadfromtable:)(.+):(.+)", "$1"), Regex.Replace(data.Replace("{CRLF}", ""), "(?i:loadfromtable:)(.+):(.+)", "$2") };
+                    request.Task = "TicketLoadFromTable";
+                    String reply = await myAPI.UserTask(request);
+                    data = Encoding.ASCII.GetString(Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
                     if (data.StartsWith("ERROR"))
                     {
                         data = "";
@@ -916,13 +905,13 @@ namespace VeldaZo.Views
 
                 if (System.Text.RegularExpressions.Regex.IsMatch(data, "(?i:loadfromquery:).+"))
                 {
-                    var DataStructure = new UserTask();
-                    DataStructure.Token = Main.MainUser.Token;
-                    DataStructure.DeviceID = Main.DeviceID;
-                    DataStructure.Param1 = new String[1] { Regex.Replace(data.Replace("{CRLF}", ""), "(?i:loadfromquery:)(.+)", "$1") };
-                    DataStructure.Task = "TicketLoadFromQuery";
-                    String name = await myAPI.UserTask(DataStructure);
-                    data = Encoding.ASCII.GetString(Convert.FromBase64String(name.Substring(1, name.Length - 2)));
+                    var request = new UserTask();
+                    request.Token = Main.MainUser.Token;
+                    request.DeviceID = Main.DeviceID;
+                    request.Param1 = new String[1] { Regex.Replace(data.Replace("{CRLF}", ""), "(?i:loadfromquery:)(.+)", "$1") };
+                    request.Task = "TicketLoadFromQuery";
+                    String reply = await myAPI.UserTask(request);
+                    data = Encoding.ASCII.GetString(Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
                     if (data.StartsWith("ERROR"))
                     {
                         data = "";
@@ -945,13 +934,13 @@ namespace VeldaZo.Views
                 if (System.Text.RegularExpressions.Regex.IsMatch(data, "(?i:loadfromtable:).+:.+"))
                 {
                     // This is a table query, let the server resolve it
-                    var DataStructure = new UserTask();
-                    DataStructure.Token = Main.MainUser.Token;
-                    DataStructure.DeviceID = Main.DeviceID;
-                    DataStructure.Param1 = new String[2] { Regex.Replace(data, "(?i:loadfromtable:)(.+):(.+)", "$1"), Regex.Replace(data, "(?i:loadfromtable:)(.+):(.+)", "$2") };
-                    DataStructure.Task = "TicketLoadFromTable";
-                    String name = await myAPI.UserTask(DataStructure);
-                    data = Encoding.ASCII.GetString(Convert.FromBase64String(name.Substring(1, name.Length - 2)));
+                    var request = new UserTask();
+                    request.Token = Main.MainUser.Token;
+                    request.DeviceID = Main.DeviceID;
+                    request.Param1 = new String[2] { Regex.Replace(data, "(?i:loadfromtable:)(.+):(.+)", "$1"), Regex.Replace(data, "(?i:loadfromtable:)(.+):(.+)", "$2") };
+                    request.Task = "TicketLoadFromTable";
+                    String reply = await myAPI.UserTask(request);
+                    data = Encoding.ASCII.GetString(Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
                     if (data.StartsWith("ERROR"))
                     {
                         await DisplayAlert("ERROR", data, "Ok");
@@ -960,13 +949,13 @@ namespace VeldaZo.Views
                 }
                 else if (System.Text.RegularExpressions.Regex.IsMatch(data, "(?i:loadfromquery:).+"))
                 {
-                    var DataStructure = new UserTask();
-                    DataStructure.Token = Main.MainUser.Token;
-                    DataStructure.DeviceID = Main.DeviceID;
-                    DataStructure.Param1 = new String[1] { Regex.Replace(data, "(?i:loadfromquery:)(.+)", "$1") };
-                    DataStructure.Task = "TicketLoadFromQuery";
-                    String name = await myAPI.UserTask(DataStructure);
-                    data = Encoding.ASCII.GetString(Convert.FromBase64String(name.Substring(1, name.Length - 2)));
+                    var request = new UserTask();
+                    request.Token = Main.MainUser.Token;
+                    request.DeviceID = Main.DeviceID;
+                    request.Param1 = new String[1] { Regex.Replace(data, "(?i:loadfromquery:)(.+)", "$1") };
+                    request.Task = "TicketLoadFromQuery";
+                    String reply = await myAPI.UserTask(request);
+                    data = Encoding.ASCII.GetString(Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
                     if (data.StartsWith("ERROR"))
                     {
                         await DisplayAlert("ERROR", data, "Ok");
@@ -1019,8 +1008,8 @@ namespace VeldaZo.Views
                         tv = VariableList.Find(x => x.Id == myItem.AutomationId);
                         if (tv != null)
                         {
-                            MetaDataItem metaDataOption1 = tv.metaData.Find(x => x.Id == "format");
-                            tv.varData = myItem.Date.ToString(metaDataOption1.Data);
+                            MetaDataItem metaDataItem = tv.metaData.Find(x => x.Id == "format");
+                            tv.varData = myItem.Date.ToString(metaDataItem.Data);
                         }
                     }
                     if (uic.GetType() == typeof(Picker))//Selection list
@@ -1030,8 +1019,8 @@ namespace VeldaZo.Views
                         if (tv != null)
                         {
                             // No selection (index -1) sends an empty value.
-                            MetaDataItem metaDataOption1 = myItem.SelectedIndex < 0 ? null : tv.metaData.Find(x => x.Id == myItem.Items[myItem.SelectedIndex]);
-                            tv.varData = metaDataOption1 == null ? "" : metaDataOption1.Data;
+                            MetaDataItem metaDataItem = myItem.SelectedIndex < 0 ? null : tv.metaData.Find(x => x.Id == myItem.Items[myItem.SelectedIndex]);
+                            tv.varData = metaDataItem == null ? "" : metaDataItem.Data;
                         }
                     }
                     if (uic.GetType() == typeof(ListView))//Selection list (Listbox)
@@ -1040,8 +1029,8 @@ namespace VeldaZo.Views
                         tv = VariableList.Find(x => x.Id == myItem.AutomationId);
                         if (tv != null)
                         {
-                            MetaDataItem metaDataOption1 = myItem.SelectedItem == null ? null : tv.metaData.Find(x => x.Id == myItem.SelectedItem.ToString());
-                            tv.varData = metaDataOption1 == null ? "" : metaDataOption1.Data;
+                            MetaDataItem metaDataItem = myItem.SelectedItem == null ? null : tv.metaData.Find(x => x.Id == myItem.SelectedItem.ToString());
+                            tv.varData = metaDataItem == null ? "" : metaDataItem.Data;
                         }
                     }
                     if (uic.GetType() == typeof(Editor))//Multi line input
@@ -1110,12 +1099,12 @@ namespace VeldaZo.Views
                     tv = null;
                 }
 
-                var DataStructure = new UserTask();
-                DataStructure.Token = Main.MainUser.Token;
-                DataStructure.DeviceID = Main.DeviceID;
-                DataStructure.Param1 = new String[5] { myTicket.Name, submitData, "1", TicketID, Main.MainUser.WEB_USER };
-                DataStructure.Task = "SubmitTicket";
-                String Status = await myAPI.UserTask(DataStructure);
+                var request = new UserTask();
+                request.Token = Main.MainUser.Token;
+                request.DeviceID = Main.DeviceID;
+                request.Param1 = new String[5] { myTicket.Name, submitData, "1", TicketID, Main.MainUser.WEB_USER };
+                request.Task = "SubmitTicket";
+                String Status = await myAPI.UserTask(request);
 
                 Status = Encoding.ASCII.GetString(Convert.FromBase64String(Status.Substring(1, Status.Length - 2)));
 
@@ -1135,12 +1124,12 @@ namespace VeldaZo.Views
                         var finished = false;
                         while (!finished)
                         {
-                            DataStructure = new UserTask();
-                            DataStructure.Token = Main.MainUser.Token;
-                            DataStructure.DeviceID = Main.DeviceID;
-                            DataStructure.Param1 = new String[1] { TicketID };
-                            DataStructure.Task = "GetTicketStatus";
-                            Status = await myAPI.UserTask(DataStructure);
+                            request = new UserTask();
+                            request.Token = Main.MainUser.Token;
+                            request.DeviceID = Main.DeviceID;
+                            request.Param1 = new String[1] { TicketID };
+                            request.Task = "GetTicketStatus";
+                            Status = await myAPI.UserTask(request);
                             Status = Encoding.ASCII.GetString(Convert.FromBase64String(Status.Substring(1, Status.Length - 2)));
 
                             if (Status.StartsWith("ERROR"))
@@ -1285,12 +1274,12 @@ namespace VeldaZo.Views
         {
             try
             {
-                var DataStructure = new UserTask();
-                DataStructure.Token = Main.MainUser.Token;
-                DataStructure.DeviceID = Main.DeviceID;
-                DataStructure.Param1 = new String[1] { TicketID };
-                DataStructure.Task = "AbortTicket";
-                String Status = await myAPI.UserTask(DataStructure);
+                var request = new UserTask();
+                request.Token = Main.MainUser.Token;
+                request.DeviceID = Main.DeviceID;
+                request.Param1 = new String[1] { TicketID };
+                request.Task = "AbortTicket";
+                String Status = await myAPI.UserTask(request);
                 Status = Encoding.ASCII.GetString(Convert.FromBase64String(Status.Substring(1, Status.Length - 2)));
             }
             catch (Exception ex)
