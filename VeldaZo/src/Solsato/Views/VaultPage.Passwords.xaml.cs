@@ -17,7 +17,7 @@ namespace Solsato.Views
 {
     public partial class VaultPage : ContentPage
     {
-        private async Task<bool> CheckRestoreCloudBackup(bool _startup)
+        private async Task<bool> CheckRestoreCloudBackup(bool startup)
         {
             try
             {
@@ -25,117 +25,116 @@ namespace Solsato.Views
 
                 if (CloudOnline)
                 {
-                    var backupserver = await SecureStorage.GetAsync("vaultbackupserver");
+                    var backupServerName = await SecureStorage.GetAsync("vaultbackupserver");
                     string backupversion = await SecureStorage.GetAsync("vaultbackupversion");
 
-                    Server _backupserver = new Server();
-                    _backupserver = Main.userServers.Find(x => x.Name == backupserver);
-                    if (_backupserver != null)
+                    Server backupServer = Main.userServers.Find(x => x.Name == backupServerName);
+                    if (backupServer != null)
                     {
-                        myAPI = RestService.For<ICloudServerAPI>(_backupserver.ServerAddress);
-                        string _token = "";
+                        myAPI = RestService.For<ICloudServerAPI>(backupServer.ServerAddress);
+                        string reply = "";
 
-                        UserTask _user_task = new UserTask();
-                        LoginUser User = new LoginUser();
-                        User.Username = _backupserver.Username;
-                        User.Password = _backupserver.Password;
-                        User.DeviceID = "silent";
-                        var token = await myAPI.LoginUser(User);
-                        var re = GetSetting(token, "LOGIN");
+                        UserTask task;
+                        LoginUser user = new LoginUser();
+                        user.Username = backupServer.Username;
+                        user.Password = backupServer.Password;
+                        user.DeviceID = "silent";
+                        var loginReply = await myAPI.LoginUser(user);
+                        var loginResult = GetSetting(loginReply, "LOGIN");
 
-                        if (re == "OK")
+                        if (loginResult == "OK")
                         {
                             switch (backupversion)
                             {
                                 case "0":
-                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
-                                    _token = await myAPI.UserTask(_user_task);
-                                    _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                    if (_token.StartsWith("ERROR"))
+                                    task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username } };
+                                    reply = await myAPI.UserTask(task);
+                                    reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                    if (reply.StartsWith("ERROR"))
                                     {
                                         overlay.IsVisible = false;
-                                        await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                        await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                         return false;
                                     }
-                                    await SecureStorage.SetAsync("vaultpasswordlist", _token);
-                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
-                                    _token = await myAPI.UserTask(_user_task);
-                                    _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                    if (_token.StartsWith("ERROR"))
+                                    await SecureStorage.SetAsync("vaultpasswordlist", reply);
+                                    task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username } };
+                                    reply = await myAPI.UserTask(task);
+                                    reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                    if (reply.StartsWith("ERROR"))
                                     {
                                         overlay.IsVisible = false;
-                                        await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                        await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                         return false;
                                     }
-                                    await SecureStorage.SetAsync("vaultbackupversion", _token);
+                                    await SecureStorage.SetAsync("vaultbackupversion", reply);
                                     await VisualElementExtension.DisplayToastAsync(this, new ToastOptions { MessageOptions = new MessageOptions { Message = "Passwords Successfully Synced From Cloud" }, BackgroundColor = Color.Green, CornerRadius = 10 });
                                     break;
                                 case "1":
-                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
-                                    _token = await myAPI.UserTask(_user_task);
-                                    _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                    if (_token.StartsWith("ERROR"))
+                                    task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
+                                    reply = await myAPI.UserTask(task);
+                                    reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                    if (reply.StartsWith("ERROR"))
                                     {
                                         overlay.IsVisible = false;
-                                        await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                        await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                         break;
                                     }
                                     await SecureStorage.SetAsync("vaultbackupversion", "2");
                                     await VisualElementExtension.DisplayToastAsync(this, new ToastOptions { MessageOptions = new MessageOptions { Message = "Passwords Successfully Synced To Cloud" }, BackgroundColor = Color.Green, CornerRadius = 10 });
                                     break;
                                 default:
-                                    _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultCheckSync", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, backupversion } };
-                                    _token = await myAPI.UserTask(_user_task);
-                                    _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                    switch (_token)
+                                    task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultCheckSync", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username, backupversion } };
+                                    reply = await myAPI.UserTask(task);
+                                    reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                    switch (reply)
                                     {
                                         case "SYNCFROM":
-                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
-                                            _token = await myAPI.UserTask(_user_task);
-                                            _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                            if (_token.StartsWith("ERROR"))
+                                            task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultSyncFrom", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username } };
+                                            reply = await myAPI.UserTask(task);
+                                            reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                            if (reply.StartsWith("ERROR"))
                                             {
                                                 overlay.IsVisible = false;
-                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                                 break;
                                             }
-                                            await SecureStorage.SetAsync("vaultpasswordlist", _token);
-                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
-                                            _token = await myAPI.UserTask(_user_task);
-                                            _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                            if (_token.StartsWith("ERROR"))
+                                            await SecureStorage.SetAsync("vaultpasswordlist", reply);
+                                            task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username } };
+                                            reply = await myAPI.UserTask(task);
+                                            reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                            if (reply.StartsWith("ERROR"))
                                             {
                                                 overlay.IsVisible = false;
-                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                                 break;
                                             }
-                                            await SecureStorage.SetAsync("vaultbackupversion", _token);
+                                            await SecureStorage.SetAsync("vaultbackupversion", reply);
                                             await VisualElementExtension.DisplayToastAsync(this, new ToastOptions { MessageOptions = new MessageOptions { Message = "Passwords Successfully Synced From Cloud" }, BackgroundColor = Color.Green, CornerRadius = 10 });
                                             break;
                                         case "SYNCTO":
-                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username } };
-                                            _token = await myAPI.UserTask(_user_task);
-                                            _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                            if (_token.StartsWith("ERROR"))
+                                            task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultGetVersion", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username } };
+                                            reply = await myAPI.UserTask(task);
+                                            reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                            if (reply.StartsWith("ERROR"))
                                             {
                                                 overlay.IsVisible = false;
-                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                                 break;
                                             }
-                                            if (_startup)
+                                            if (startup)
                                             {
-                                                string cloudversion = _token;
+                                                string cloudversion = reply;
                                                 if (int.Parse(backupversion) > int.Parse(cloudversion))
                                                 {
                                                     if (await DisplayAlert("Sync to Cloud", "Local-version is higher than cloud-version!\n\nDo you want to sync TO the cloud?", "Yes", "No"))
                                                     {
-                                                        _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
-                                                        _token = await myAPI.UserTask(_user_task);
-                                                        _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                                        if (_token.StartsWith("ERROR"))
+                                                        task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
+                                                        reply = await myAPI.UserTask(task);
+                                                        reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                                        if (reply.StartsWith("ERROR"))
                                                         {
                                                             overlay.IsVisible = false;
-                                                            await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                                            await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                                             break;
                                                         }
                                                         await SecureStorage.SetAsync("vaultbackupversion", backupversion);
@@ -148,13 +147,13 @@ namespace Solsato.Views
                                                 }
                                                 break;
                                             }
-                                            _user_task = new UserTask { Token = GetSetting(token, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { User.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
-                                            _token = await myAPI.UserTask(_user_task);
-                                            _token = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(_token.Substring(1, _token.Length - 2)));
-                                            if (_token.StartsWith("ERROR"))
+                                            task = new UserTask { Token = GetSetting(loginReply, "TOKEN"), Task = "VaultSyncTo", DeviceID = Main.DeviceID, Param1 = new string[] { user.Username, await SecureStorage.GetAsync("vaultpasswordlist"), backupversion } };
+                                            reply = await myAPI.UserTask(task);
+                                            reply = System.Text.Encoding.ASCII.GetString(System.Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                                            if (reply.StartsWith("ERROR"))
                                             {
                                                 overlay.IsVisible = false;
-                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + _token, "Ok");
+                                                await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + reply, "Ok");
                                                 break;
                                             }
                                             await SecureStorage.SetAsync("vaultbackupversion", backupversion);
@@ -167,7 +166,7 @@ namespace Solsato.Views
                         else
                         {
                             overlay.IsVisible = false;
-                            await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + re, "Ok");
+                            await DisplayAlert("Sync Cloud", "There was an error synchronising with the cloud!\n\n" + loginResult, "Ok");
                             return false;
                         }
                     }
@@ -188,9 +187,9 @@ namespace Solsato.Views
 
             return false;
         }
-        string GetSetting(string token, string value)
+        string GetSetting(string reply, string key)
         {
-            return System.Text.RegularExpressions.Regex.Replace(token, ".*" + value + @"\{([^\}]+)\}.*", "$1");
+            return System.Text.RegularExpressions.Regex.Replace(reply, ".*" + key + @"\{([^\}]+)\}.*", "$1");
         }
 
         private async void UnlockVault()
@@ -424,16 +423,16 @@ namespace Solsato.Views
                         _stack.Children.Add(_pick);
                         _lblsub.Text = _pick.Items.Count.ToString() + " password(s) found";
                         _stack.Children.Add(_lblsub);
-                        _pick.SelectedIndexChanged += _pick_SelectedIndexChanged;
+                        _pick.SelectedIndexChanged += FoundPasswords_SelectedIndexChanged;
                         _page.Content = _stack;
                         await Navigation.PushAsync(_page);
                     }
                     if (_pick.Items.Count == 1)
                     {
-                        var r = System.Text.RegularExpressions.Regex.Replace(_pick.Items[0].ToString(), @"(.+) \((.+)\)", "$1");
-                        var m = System.Text.RegularExpressions.Regex.Replace(_pick.Items[0].ToString(), @"(.+) \((.+)\)", "$2");
-                        pickGroups.SelectedItem = m;
-                        pickPasswords.SelectedItem = r;
+                        var passwordName = System.Text.RegularExpressions.Regex.Replace(_pick.Items[0].ToString(), @"(.+) \((.+)\)", "$1");
+                        var groupName = System.Text.RegularExpressions.Regex.Replace(_pick.Items[0].ToString(), @"(.+) \((.+)\)", "$2");
+                        pickGroups.SelectedItem = groupName;
+                        pickPasswords.SelectedItem = passwordName;
                         LoadPassword();
                         password.Update();
                     }
@@ -449,13 +448,13 @@ namespace Solsato.Views
             }
 
         }
-        private async void _pick_SelectedIndexChanged(object sender, EventArgs e)
+        private async void FoundPasswords_SelectedIndexChanged(object sender, EventArgs e)
         {
             Picker _pick = (Picker)sender;
-            var r = System.Text.RegularExpressions.Regex.Replace(_pick.SelectedItem.ToString(), @"(.+) \((.+)\)", "$1");
-            var m = System.Text.RegularExpressions.Regex.Replace(_pick.SelectedItem.ToString(), @"(.+) \((.+)\)", "$2");
-            pickGroups.SelectedItem = m;
-            pickPasswords.SelectedItem = r;
+            var passwordName = System.Text.RegularExpressions.Regex.Replace(_pick.SelectedItem.ToString(), @"(.+) \((.+)\)", "$1");
+            var groupName = System.Text.RegularExpressions.Regex.Replace(_pick.SelectedItem.ToString(), @"(.+) \((.+)\)", "$2");
+            pickGroups.SelectedItem = groupName;
+            pickPasswords.SelectedItem = passwordName;
             LoadPassword();
             password.Update();
             await Navigation.PopAsync();
@@ -486,9 +485,9 @@ namespace Solsato.Views
                 var backupversion = await SecureStorage.GetAsync("vaultbackupversion");
                 if ((backupversion != "1") && (await SecureStorage.GetAsync("vaultbackup") == "1"))
                 {
-                    int _version = int.Parse(backupversion);
-                    _version++;
-                    await SecureStorage.SetAsync("vaultbackupversion", _version.ToString());
+                    int version = int.Parse(backupversion);
+                    version++;
+                    await SecureStorage.SetAsync("vaultbackupversion", version.ToString());
 
                 }
                 if (await SecureStorage.GetAsync("vaultbackup") == "1")

@@ -161,10 +161,10 @@ namespace Solsato.Views
 
                     // A missing "vaultbackup" value is treated as "0", so backup counts as off
                     // until it is set to "1".
-                    var dduel = await SecureStorage.GetAsync("vaultbackup");
-                    if (dduel == null) { dduel = "0"; }
+                    var backupFlag = await SecureStorage.GetAsync("vaultbackup");
+                    if (backupFlag == null) { backupFlag = "0"; }
 
-                    if (dduel == "1")
+                    if (backupFlag == "1")
                     {
                         switchBackupToCloud.IsToggled = true;
                         // With cloud backup on, the unlock button stays hidden and the busy
@@ -245,17 +245,17 @@ namespace Solsato.Views
                 stackBackupToCloud.IsVisible = switchBackupToCloud.IsToggled;
                 stackCreateRestoreOptions.IsVisible = true;
 
-                bool needstacknewvault = false;
+                bool vaultExists = false;
                 // Unlike Startup, an empty "vaultkey" here counts as no vault, so the new-vault
                 // form is shown.
                 if (await SecureStorage.GetAsync("vaultkey") != null)
                 {
                     if (await SecureStorage.GetAsync("vaultkey") != "")
                     {
-                        needstacknewvault = true;
+                        vaultExists = true;
                     }
                 }
-                if (needstacknewvault)
+                if (vaultExists)
                 {
                     stackUnlockVault.IsVisible = true;
                 }

@@ -136,40 +136,40 @@ namespace Solsato.Views
         {
             try
             {
-                string num = "123456789";
-                string min = "abcdefghklmnpqrstuvwxz";
-                string spe = "!@#$%";
+                string digits = "123456789";
+                string letters = "abcdefghklmnpqrstuvwxz";
+                string specials = "!@#$%";
 
-                List<string> retorno = new List<string>();
+                List<string> characters = new List<string>();
 
-                Random aleatorio = new CryptoRandom();
+                Random random = new CryptoRandom();
                 // Fixed layout of 3 + 3 + 2 + 2 characters gives a 10-character password with at
                 // least one of each class.
                 for (int i = 1; i <= 3; i++) // 3 letras minusculas
                 {
-                    retorno.Add(min[aleatorio.Next(0, min.Length)].ToString());
+                    characters.Add(letters[random.Next(0, letters.Length)].ToString());
                 }
                 for (int i = 1; i <= 3; i++) // 3 letras maiusculas
                 {
                     // Uppercase letters are drawn from the same lowercase set, so both cases share
                     // one alphabet of 22 letters.
-                    retorno.Add(min[aleatorio.Next(0, min.Length)].ToString().ToUpper());
+                    characters.Add(letters[random.Next(0, letters.Length)].ToString().ToUpper());
                 }
                 for (int i = 1; i <= 2; i++) // 2 numeros
                 {
-                    retorno.Add(num[aleatorio.Next(0, num.Length)].ToString());
+                    characters.Add(digits[random.Next(0, digits.Length)].ToString());
                 }
                 for (int i = 1; i <= 2; i++) // 2 especiais
                 {
-                    retorno.Add(spe[aleatorio.Next(0, spe.Length)].ToString());
+                    characters.Add(specials[random.Next(0, specials.Length)].ToString());
                 }
 
                 // Without the shuffle the output would always be three lowercase, three uppercase,
                 // two digits, then two symbols in that order.
-                Shuffle(retorno, aleatorio);
+                Shuffle(characters, random);
 
                 // Replaces whatever is already in the field, so each tap gives a fresh password.
-                this.txtPassword.Text = string.Join("", retorno);
+                this.txtPassword.Text = string.Join("", characters);
             }
             catch (Exception)
             {
