@@ -143,14 +143,14 @@ namespace VeldaZo.Views
                 task.DataServer = "";
                 task.Param1 = new String[0];
                 task.Task = "GetServerList";
-                string s = await myAPI.UserTask(task);
+                string reply = await myAPI.UserTask(task);
                 // The reply carries one wrapping character at each end, which is stripped before
                 // Base64 decoding; the decoded text is a list of entries separated by "]#[".
-                s = Encoding.ASCII.GetString(Convert.FromBase64String(s.Substring(1, s.Length - 2)));
-                string[] list = s.Split(new string[] { "]#[" }, StringSplitOptions.None);
-                foreach (string ss in list)
+                reply = Encoding.ASCII.GetString(Convert.FromBase64String(reply.Substring(1, reply.Length - 2)));
+                string[] list = reply.Split(new string[] { "]#[" }, StringSplitOptions.None);
+                foreach (string entry in list)
                 {
-                    if (!ss.Equals("")) { pickDataServer.Items.Add(ss); }
+                    if (!entry.Equals("")) { pickDataServer.Items.Add(entry); }
                 }
                 // Items[0] throws when the reply held no entries; the catch below then shows that
                 // error.

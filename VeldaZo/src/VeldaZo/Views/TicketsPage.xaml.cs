@@ -63,15 +63,15 @@ namespace VeldaZo.Views
 
                     // Each ticket needs at least three "]@[" fields, otherwise indexing throws and
                     // the remaining tickets are not loaded.
-                    var el = new Ticket()
+                    var ticket = new Ticket()
                     {
                         Name = item.Split(new string[] { @"]@[" }, StringSplitOptions.None)[0],
                         Description = item.Split(new string[] { @"]@[" }, StringSplitOptions.None)[1],
                         Interactive = item.Split(new string[] { @"]@[" }, StringSplitOptions.None)[2]
                     };
 
-                    TicketList.Add(el);
-                    pickTickets.Items.Add(el.Name);
+                    TicketList.Add(ticket);
+                    pickTickets.Items.Add(ticket.Name);
                 }
             }
             catch (Exception ex)
