@@ -98,8 +98,8 @@ namespace Tests
             var file = Path.Combine(phone.Storage, "input.txt");
             Directory.CreateDirectory(phone.Storage);
             File.WriteAllText(file, "hello upload");
-            phone.Do("menu Tickets\npick pickTickets Run Report\ntap Start Ticket\ntap Select File\nfile " + file + "\ntap Start Job\ntap Abort");
-            Assert.Contains("uploadid3 Label \"File to upload: input.txt\"", phone.Do("answer Ok\nwait 1"));
+            phone.Do("menu Tickets\npick pickTickets Run Report\ntap Start Ticket\ntap Select File\nfile " + file + "\ntap Start Job\ntap Abort\nwait 1");
+            Assert.Contains("uploadid3 Label \"File to upload: input.txt\"", phone.Do("answer Ok\nwait 2"));
             Assert.Contains("| input.txt download", phone.Do("tap Start Job\nwait 3"));
             Assert.Equal(2, phone.Server.Submitted.Select(v => v["inputfile"]).Distinct().Count());
             phone.Do("back\ntap Select File\nfile " + file);
